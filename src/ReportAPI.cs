@@ -176,7 +176,7 @@ namespace SelnoRa.Reports
       public RaceAPI CreateRace(DateTime raceStartLocalTime, TimeSpan raceSpan, string raceName, double referenceLat, double referenceLon)
       {
          // The start time is passed as local time; the metadata below stores it converted to UTC.
-         EventData eventData =  new EventData(EventData.EventType.RaceType, raceStartLocalTime, raceSpan, referenceLat, referenceLon);
+         EventData eventData =  new EventData(EventData.EventType.Race, raceStartLocalTime, raceSpan, referenceLat, referenceLon);
          eventData.SetContext(raceName);
          TrackDataList tdList = new TrackDataList();
          tdList.EventData = eventData;

@@ -18,7 +18,7 @@ namespace SelnoRa.Reports
       {
          _tdList = tdList;
          // The report stays empty unless the event is a race.
-         if (_tdList == null || _tdList.EventData == null || _tdList.EventType != EventData.EventType.RaceType) return;
+         if (_tdList == null || _tdList.EventData == null || _tdList.EventType != EventData.EventType.Race) return;
          EventData eventData = _tdList.EventData;
          string[] fleets = eventData.GetFleetsIfInUse();
          string fs = (fleets.Length == 0) ? "" : fleets[0];

@@ -19,7 +19,7 @@ namespace SelnoRa.Reports
          _tdList = tdList;
          // Unlike the other reports this also needs a current track; otherwise the report is left
          // empty.
-         if (_tdList == null || _tdList.EventData == null || _tdList.CurrentTrack == null || _tdList.EventType != EventData.EventType.RaceType) return;
+         if (_tdList == null || _tdList.EventData == null || _tdList.CurrentTrack == null || _tdList.EventType != EventData.EventType.Race) return;
          EventData eventData = _tdList.EventData;
          string[] fleets = eventData.GetFleetsIfInUse();
          string fs = (fleets.Length == 0) ? "" : fleets[0];

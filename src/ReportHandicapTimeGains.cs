@@ -19,7 +19,7 @@ namespace SelnoRa.Reports
             _tdList = tdList;
 
             // Only handicap events produce this report. Any other kind gets an empty report.
-            if (_tdList == null || _tdList.EventData == null || _tdList.CurrentTrack == null || _tdList.EventType != EventData.EventType.Handicap)
+            if (_tdList == null || _tdList.EventData == null || _tdList.CurrentTrack == null || _tdList.EventType != EventData.EventType.Race)
                 return;
 
             EventData eventData = _tdList.EventData;

@@ -8,7 +8,7 @@ namespace SelnoRa.Reports
 {
     /// <summary>
     /// Writes one table per fleet of lap times, where a lap is one pass of the fleet's course. Only
-    /// match events produce it.
+    /// training events produce it.
     /// </summary>
     class ReportLapTimes : ReportWriter
     {
@@ -18,7 +18,7 @@ namespace SelnoRa.Reports
         {
             _tdList = tdList;
 
-            if (_tdList == null || _tdList.EventData == null || _tdList.EventData.Type != EventData.EventType.Match)
+            if (_tdList == null || _tdList.EventData == null || _tdList.EventData.Type != EventData.EventType.Training)
                 return;
 
             EventData eventData = _tdList.EventData;
@@ -31,7 +31,7 @@ namespace SelnoRa.Reports
             List<string> headings = new List<string>(new string[] { "Name", "Details", "Place", "Status", "Finish", "Lap Time" });
             List<string> alignments = new List<string>(new string[] { "left", "left", "right", "left", "right", "right"});
 
-            if (eventData.StartAnalysisMode == EventData.StartMode.MultipleStarts || eventData.NumStarts > 1)
+            if (eventData.StartAnalysisMode == EventData.StartMode.Free || eventData.NumStarts > 1)
             {
                 headings.Insert(4, "Start Offset");
                 alignments.Insert(4, "right");
@@ -147,7 +147,7 @@ namespace SelnoRa.Reports
                 DateTime startUTC = trackData.StartUtc;
                 double startOffset = 0;
 
-                if (_tdList.EventData.StartAnalysisMode == EventData.StartMode.MultipleStarts || eventData.NumStarts > 1)
+                if (_tdList.EventData.StartAnalysisMode == EventData.StartMode.Free || eventData.NumStarts > 1)
                 {
                     TimeSpan offset = startUTC.Subtract(eventData.StartTime);
                     startOffset = offset.TotalSeconds;

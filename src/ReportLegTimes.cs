@@ -34,7 +34,7 @@ namespace SelnoRa.Reports
 
             // A Start Offset column is inserted before Time only when boats can start at different
             // times. ReportTimes adds the matching cell under the same condition.
-            if (eventData.StartAnalysisMode == EventData.StartMode.MultipleStarts || eventData.NumStarts > 1)
+            if (eventData.StartAnalysisMode == EventData.StartMode.Free || eventData.NumStarts > 1)
             {
                 headings.Insert(3, "Start Offset");
                 alignments.Insert(3, "right");
@@ -101,7 +101,7 @@ namespace SelnoRa.Reports
 
                 DateTime startUTC = trackData.StartUtc;
 
-                if (_tdList.EventData.StartAnalysisMode == EventData.StartMode.MultipleStarts || _tdList.EventData.NumStarts > 1)
+                if (_tdList.EventData.StartAnalysisMode == EventData.StartMode.Free || _tdList.EventData.NumStarts > 1)
                     row.Add(FormatTime((int)startUTC.Subtract(_tdList.EventData.StartTime).TotalSeconds,true, true));
 
                 row.Add(FormatTime((int)r.FinishTime.TotalSeconds, r.Finished, false));

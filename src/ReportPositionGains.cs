@@ -83,8 +83,7 @@ namespace SelnoRa.Reports
             EventData eventData = _tdList.EventData;
             List<PlaceRank> order = SortedFinishTimes(_tdList, fleet);
             DateTime start = eventData.GetStartTime(fleet);
-            // The offset passed is 230 seconds, although the column heading and variable say 30.
-            IList<PlaceRank> placesAt30Sec = ComputePlacesAtOffset(_tdList, fleet, DateUtils.AddTimeSpan(start, TimeSpan.FromSeconds(230)), false);
+            IList<PlaceRank> placesAt30Sec = ComputePlacesAtOffset(_tdList, fleet, DateUtils.AddTimeSpan(start, TimeSpan.FromSeconds(30)), false);
 
             int place = 0;
 

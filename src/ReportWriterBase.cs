@@ -68,9 +68,9 @@ namespace SelnoRa.Reports
                 courseLat = trackBounds.CenterLat;
                 courseLon = trackBounds.CenterLon;
 
-                // Magnetic declination is only taken for Glider events; other types keep 0.0,
+                // Magnetic declination is only taken for Rally events; other types keep 0.0,
                 // which the root element then leaves out.
-                if (aEventData.Type == Model.EventData.EventType.Glider)
+                if (aEventData.Type == Model.EventData.EventType.Rally)
                 {
                     magneticDeclination = aEventData.MagneticDeclination;
                 }

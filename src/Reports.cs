@@ -27,7 +27,7 @@ namespace SelnoRa.Reports
       /// gives "02:05" and 3725 gives "1:02:05". Values at or beyond ±1,800,000 seconds come back
       /// as "-", so out-of-range times show as a blank marker rather than a huge hour count.
       /// </summary>
-      protected string FormatTime(int elapsedSecArg, 
+      protected static string FormatTime(int elapsedSecArg, 
                 bool isComplete = true, 
                 bool showPlus = false)
       {
@@ -112,9 +112,9 @@ namespace SelnoRa.Reports
                 hcapRank.Add(hcapPr);
             }
 
-            // Marathon events rank by laps as well as time, so a boat with more laps can place
+            // Training events rank by laps as well as time, so a boat with more laps can place
             // ahead of a faster boat with fewer.
-            bool useLaps = tdList.EventData.Type == EventData.EventType.Marathon;
+            bool useLaps = tdList.EventData.Type == EventData.EventType.Training;
 
             Placings.SortPlaceRanks(scratchRank, false, useLaps);
             Placings.SortPlaceRanks(hcapRank, false, useLaps);
@@ -397,7 +397,7 @@ namespace SelnoRa.Reports
          List<string> alignments = new List<string> { "right", "left", "left", "left", "right", "right" };
          // The heading order must match the order in which ReportResults adds cells: for
          // marathons, Finish Time, then place, laps and average lap time.
-         if (ed.Type == EventData.EventType.Marathon)
+         if (ed.Type == EventData.EventType.Training)
          {
              headings.RemoveAt(5); // no Finish Place column
              headings.Add("Laps");
@@ -406,7 +406,7 @@ namespace SelnoRa.Reports
          }
 
          // Do we add a start in case we are using flexible times?
-         if (ed.StartAnalysisMode == EventData.StartMode.Flexible || ed.NumStarts > 1)
+         if (ed.StartAnalysisMode == EventData.StartMode.Free || ed.NumStarts > 1)
          {
              headings.Insert(4, "Start Offset");
              alignments.Insert(4, "right");
@@ -467,7 +467,7 @@ namespace SelnoRa.Reports
             TimeSpan elapsedTime;
             double elapsedSeconds = 0;
 
-            if (_tdList.EventData.StartAnalysisMode == EventData.StartMode.Flexible || ed.NumStarts > 1)
+            if (_tdList.EventData.StartAnalysisMode == EventData.StartMode.Free || ed.NumStarts > 1)
             {
                 // The offset is this boat's start relative to the event start, e.g. a start 10
                 // minutes after the first gun shows "10:00".
@@ -479,7 +479,7 @@ namespace SelnoRa.Reports
             // Shows the time of day at the finish: the local start time of day plus the elapsed
             // finish time.
             row.Add(pr.Finished ? FormatTime((int)DateUtils.GetTimeOfDay(startTime.ToLocalTime()).Add(pr.FinishTime).TotalSeconds) : "-");
-            if (ed.Type == EventData.EventType.Marathon)
+            if (ed.Type == EventData.EventType.Training)
             {
                 row.Add(pr.Place.ToString());
                 row.Add(pr.LapCount.ToString());
@@ -524,7 +524,7 @@ namespace SelnoRa.Reports
             // In addition to rallies, only license have more detailed informaiton available to them
             if ((Register.AppCode & 32) != 0 || (Register.AppCode & 128) != 0)
             {
-                 if (eventType == EventData.EventType.Fleet)
+                 if (eventType == EventData.EventType.Race)
                  {
                      names.AddRange(new string[]
                         {
@@ -536,7 +536,7 @@ namespace SelnoRa.Reports
                             "Current Placings"
                         });
                  }
-                 else if (eventType == EventData.EventType.Match)
+                 else if (eventType == EventData.EventType.General)
                  {
                      names.AddRange(new string[]
                         {
@@ -545,7 +545,7 @@ namespace SelnoRa.Reports
                             "Legs Summary", "Mark Roundings", "Current Placings"
                         });
                  }
-                 else if (eventType == EventData.EventType.Marathon)
+                 else if (eventType == EventData.EventType.Training)
                  {
                      names.AddRange(new string[]
                         {
