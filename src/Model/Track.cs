@@ -5,6 +5,11 @@ namespace SelnoRa.Model
 {
     public class Track
     {
+        internal Track(TrackData owner, List<LogRecord> fixes) { throw new NotImplementedException(); }
+        /// <summary>The boat whose track this is (its list, event data and fleet).</summary>
+        internal TrackData Owner { get { throw new NotImplementedException(); } }
+        /// <summary>Index of the last fix at or before utc; FirstIndex when all are later.</summary>
+        internal int IndexAt(DateTime utc) { throw new NotImplementedException(); }
         public LogRecord this[int index] { get { throw new NotImplementedException(); } }
         public int Count { get { throw new NotImplementedException(); } }
         public int FirstIndex { get { throw new NotImplementedException(); } }
@@ -35,6 +40,8 @@ namespace SelnoRa.Model
         public DateTime utc;
         public double lat;
         public double lon;
+        /// <summary>Custom stat values of this fix, by StatDef.Key.</summary>
+        internal Dictionary<string, double> Stats = new Dictionary<string, double>();
         public double DistanceToFinish { get { throw new NotImplementedException(); } }
         public LogTotals GetTotals(Total kind) { throw new NotImplementedException(); }
     }

@@ -5,6 +5,8 @@ namespace SelnoRa.Model
 {
     public class TrackData
     {
+        internal TrackData(TrackDataList list, Trackee trackee, System.Collections.Generic.List<LogRecord> fixes) { throw new NotImplementedException(); }
+        internal TrackDataList List { get { throw new NotImplementedException(); } }
         public Trackee Trackee { get; set; }
         public Track CurrentTrack { get; set; }
         public DateTime StartUtc { get { throw new NotImplementedException(); } }

@@ -33,6 +33,8 @@ namespace SelnoRa.Model
         public void RequestLiveUpdate() { throw new NotImplementedException(); }
         public void StopNotifications() { throw new NotImplementedException(); }
         public event TrackNavigationHandler TrackNavigationEvent;
+        /// <summary>Called by Track.Navigate; raises TrackNavigationEvent unless stopped.</summary>
+        internal void OnTrackNavigation(TrackData td, int oldIndex, int oldLeg, int oldTack, int newLeg, int newTack) { throw new NotImplementedException(); }
         /// <summary>Replaces event data, boats and tracks, race id and status from a Race element.</summary>
         public void LoadRace(XmlElement raceElement) { throw new NotImplementedException(); }
         /// <summary>The race form: a Race document holding the Event element and each boat's fixes.</summary>
