@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace SelnoRa.Model
 {
@@ -10,6 +11,10 @@ namespace SelnoRa.Model
             public string LongName { get; set; }
         }
 
-        public static string FormatValue(StatDef def, double value) { throw new NotImplementedException(); }
+        /// <summary>One decimal, invariant; "-" when there is no value (NaN).</summary>
+        public static string FormatValue(StatDef def, double value)
+        {
+            return double.IsNaN(value) ? "-" : value.ToString("F1", CultureInfo.InvariantCulture);
+        }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Xml;
 using SelnoRa.Framework;
 
@@ -11,33 +13,222 @@ namespace SelnoRa.Model
     {
         public enum LiveStatus { None, PreStart, Active }
 
+        private const string TimeFormat = "yyyy-MM-ddTHH:mm:ss.FFFFFFFZ";
+        private readonly List<TrackData> _tracks = new List<TrackData>();
+        private readonly List<StatDictionary.StatDef> _customStats = new List<StatDictionary.StatDef>();
+        private readonly Dictionary<string, Placings> _placings = new Dictionary<string, Placings>();
+        private EventData _eventData;
+        private bool _notificationsStopped;
+
         public TrackDataList() { }
-        public EventData EventData { get; set; }
-        public void Clear(int raceId, string name) { throw new NotImplementedException(); }
+
+        public EventData EventData
+        {
+            get { return _eventData; }
+            set
+            {
+                _eventData = value;
+                if (value != null)
+                    value.TrackList = this;
+                InvalidatePlacings();
+            }
+        }
+
+        /// <summary>Removes every boat and track and sets the race id; a name sets the event's name context.</summary>
+        public void Clear(int raceId, string name)
+        {
+            RaceId = raceId;
+            _tracks.Clear();
+            _customStats.Clear();
+            CurrentIndex = 0;
+            if (!string.IsNullOrEmpty(name) && _eventData != null)
+                _eventData.SetContext(name);
+            InvalidatePlacings();
+        }
+
         public int RaceId { get; private set; }
-        public int Count { get { throw new NotImplementedException(); } }
-        public TrackData this[int index] { get { throw new NotImplementedException(); } }
+        public int Count { get { return _tracks.Count; } }
+        public TrackData this[int index] { get { return _tracks[index]; } }
         public int CurrentIndex { get; set; }
-        public Track CurrentTrack { get { throw new NotImplementedException(); } }
-        public void GotoLast() { throw new NotImplementedException(); }
-        public void EndCourse() { throw new NotImplementedException(); }
-        public EventData.EventType EventType { get { throw new NotImplementedException(); } }
-        public bool IsRaceEvent { get { throw new NotImplementedException(); } }
-        public Settings.Handicap HandicapMode { get { throw new NotImplementedException(); } }
-        public IList<StatDictionary.StatDef> CustomStats { get { throw new NotImplementedException(); } }
-        public WindData.WindEntry CurrentWind { get { throw new NotImplementedException(); } }
-        public LandMarks LandMarks { get { throw new NotImplementedException(); } }
-        public Placings GetPlacings(string fleet) { throw new NotImplementedException(); }
-        public void InvalidatePlacings() { throw new NotImplementedException(); }
+        public Track CurrentTrack { get { return _tracks.Count == 0 ? null : _tracks[CurrentIndex].CurrentTrack; } }
+
+        /// <summary>Moves every track to its last fix and makes the one that ends latest current.</summary>
+        public void GotoLast()
+        {
+            for (int i = 0; i < _tracks.Count; i++)
+            {
+                Track track = _tracks[i].CurrentTrack;
+                if (track.Count == 0)
+                    continue;
+                track.Navigate(track.LastIndex);
+                if (CurrentTrack.Count == 0 || track.LastRecord.utc > CurrentTrack.LastRecord.utc)
+                    CurrentIndex = i;
+            }
+        }
+
+        public void EndCourse() { GotoLast(); }
+
+        public EventData.EventType EventType { get { return _eventData.Type; } }
+
+        public bool IsRaceEvent
+        {
+            get
+            {
+                EventData.EventType t = EventType;
+                return t == EventData.EventType.Race || t == EventData.EventType.General || t == EventData.EventType.Training;
+            }
+        }
+
+        public Settings.Handicap HandicapMode { get { return _eventData.HandicapMode; } }
+        public IList<StatDictionary.StatDef> CustomStats { get { return _customStats; } }
+
+        public WindData.WindEntry CurrentWind
+        {
+            get { return new WindData.WindEntry { Bearing = _eventData.Wind.EstimatedBearing, SpeedKmh = _eventData.Wind.SpeedKmh }; }
+        }
+
+        public LandMarks LandMarks { get { return new LandMarks(); } }
+
+        /// <summary>The fleet's placings at the time of CurrentTrack's current fix; kept until InvalidatePlacings.</summary>
+        public Placings GetPlacings(string fleet)
+        {
+            Placings placings;
+            if (!_placings.TryGetValue(fleet, out placings))
+            {
+                placings = new Placings(this, fleet, CurrentTrack.CurrentRecord.utc);
+                _placings[fleet] = placings;
+            }
+            return placings;
+        }
+
+        public void InvalidatePlacings() { _placings.Clear(); }
+
         public LiveStatus Status { get; set; }
-        public void RequestLiveUpdate() { throw new NotImplementedException(); }
-        public void StopNotifications() { throw new NotImplementedException(); }
+
+        public void RequestLiveUpdate()
+        {
+            WebCloudService.Instance().LoadRaceWithAPI(this, RaceId, "Race " + RaceId);
+        }
+
+        public void StopNotifications() { _notificationsStopped = true; }
+
         public event TrackNavigationHandler TrackNavigationEvent;
+
         /// <summary>Called by Track.Navigate; raises TrackNavigationEvent unless stopped.</summary>
-        internal void OnTrackNavigation(TrackData td, int oldIndex, int oldLeg, int oldTack, int newLeg, int newTack) { throw new NotImplementedException(); }
+        internal void OnTrackNavigation(TrackData td, int oldIndex, int oldLeg, int oldTack, int newLeg, int newTack)
+        {
+            InvalidatePlacings();
+            if (!_notificationsStopped && TrackNavigationEvent != null)
+                TrackNavigationEvent(td, oldIndex, oldLeg, oldTack, newLeg, newTack);
+        }
+
         /// <summary>Replaces event data, boats and tracks, race id and status from a Race element.</summary>
-        public void LoadRace(XmlElement raceElement) { throw new NotImplementedException(); }
+        public void LoadRace(XmlElement raceElement)
+        {
+            Clear(int.Parse(raceElement.GetAttribute("id"), CultureInfo.InvariantCulture), "");
+            switch (raceElement.GetAttribute("state"))
+            {
+                case "2": Status = LiveStatus.PreStart; break;
+                case "1": Status = LiveStatus.Active; break;
+                default: Status = LiveStatus.None; break;
+            }
+            var eventElement = raceElement["Event"];
+            if (eventElement != null)
+                EventData = new EventData(eventElement);
+            foreach (XmlElement stat in raceElement.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "Stat"))
+                _customStats.Add(new StatDictionary.StatDef { Key = stat.GetAttribute("key"), LongName = stat.GetAttribute("name") });
+            foreach (XmlElement boat in raceElement.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "Boat"))
+            {
+                var trackee = new Trackee
+                {
+                    Name = boat.GetAttribute("name"),
+                    Details = boat.GetAttribute("details"),
+                    Fleet = boat.GetAttribute("fleet"),
+                    IsCompetitor = boat.GetAttribute("competitor") != "false",
+                    SpeedKmh = ReadDouble(boat, "speedKmh", 0)
+                };
+                if (boat.HasAttribute("moniker"))
+                    trackee.Moniker = boat.GetAttribute("moniker");
+                var fixes = new List<LogRecord>();
+                foreach (XmlElement e in boat.ChildNodes.OfType<XmlElement>())
+                {
+                    if (e.Name == "Handicap")
+                        trackee.Handicaps[e.GetAttribute("course")] = (ReadDouble(e, "tcc", 1.0), ReadDouble(e, "tod", 0));
+                    else if (e.Name == "Fix")
+                    {
+                        var rec = new LogRecord
+                        {
+                            utc = DateTime.Parse(e.GetAttribute("utc"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
+                            lat = ReadDouble(e, "lat", 0),
+                            lon = ReadDouble(e, "lon", 0)
+                        };
+                        foreach (XmlAttribute a in e.Attributes)
+                            if (a.Name != "utc" && a.Name != "lat" && a.Name != "lon")
+                                rec.Stats[a.Name] = double.Parse(a.Value, CultureInfo.InvariantCulture);
+                        fixes.Add(rec);
+                    }
+                }
+                _tracks.Add(new TrackData(this, trackee, fixes));
+            }
+            InvalidatePlacings();
+        }
+
         /// <summary>The race form: a Race document holding the Event element and each boat's fixes.</summary>
-        public XmlDocument SaveRace() { throw new NotImplementedException(); }
+        public XmlDocument SaveRace()
+        {
+            var doc = new XmlDocument();
+            XmlElement race = doc.CreateElement("Race");
+            doc.AppendChild(race);
+            race.SetAttribute("id", RaceId.ToString(CultureInfo.InvariantCulture));
+            race.SetAttribute("state", Status == LiveStatus.PreStart ? "2" : Status == LiveStatus.Active ? "1" : "0");
+            if (_eventData != null)
+                race.AppendChild(_eventData.ToXml(doc));
+            foreach (StatDictionary.StatDef def in _customStats)
+            {
+                XmlElement stat = Append(race, "Stat");
+                stat.SetAttribute("key", def.Key);
+                stat.SetAttribute("name", def.LongName);
+            }
+            foreach (TrackData td in _tracks)
+            {
+                Trackee t = td.Trackee;
+                XmlElement boat = Append(race, "Boat");
+                boat.SetAttribute("name", t.Name);
+                boat.SetAttribute("details", t.Details);
+                boat.SetAttribute("fleet", t.Fleet);
+                boat.SetAttribute("moniker", t.Moniker);
+                boat.SetAttribute("competitor", t.IsCompetitor ? "true" : "false");
+                boat.SetAttribute("speedKmh", t.SpeedKmh.ToString(CultureInfo.InvariantCulture));
+                foreach (var h in t.Handicaps)
+                {
+                    XmlElement e = Append(boat, "Handicap");
+                    e.SetAttribute("course", h.Key);
+                    e.SetAttribute("tcc", h.Value.Tcc.ToString(CultureInfo.InvariantCulture));
+                    e.SetAttribute("tod", h.Value.Tod.ToString(CultureInfo.InvariantCulture));
+                }
+                Track track = td.CurrentTrack;
+                for (int i = track.FirstIndex; i <= track.LastIndex; i++)
+                {
+                    LogRecord rec = track[i];
+                    XmlElement fix = Append(boat, "Fix");
+                    fix.SetAttribute("utc", rec.utc.ToString(TimeFormat, CultureInfo.InvariantCulture));
+                    fix.SetAttribute("lat", rec.lat.ToString(CultureInfo.InvariantCulture));
+                    fix.SetAttribute("lon", rec.lon.ToString(CultureInfo.InvariantCulture));
+                    foreach (var s in rec.Stats)
+                        fix.SetAttribute(s.Key, s.Value.ToString(CultureInfo.InvariantCulture));
+                }
+            }
+            return doc;
+        }
+
+        private static XmlElement Append(XmlElement parent, string name)
+        {
+            return (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name));
+        }
+
+        private static double ReadDouble(XmlElement e, string name, double fallback)
+        {
+            return e.HasAttribute(name) ? double.Parse(e.GetAttribute(name), CultureInfo.InvariantCulture) : fallback;
+        }
     }
 }
