@@ -259,20 +259,24 @@ namespace SelnoRa.Model
             get { return UseFleets && _fleets.Count > 0 ? _fleets.Select(f => f.Value).Distinct().Count() : 1; }
         }
 
-        /// <summary>The mark rounded at the end of leg i + 1: the course marks, then the finish.</summary>
+        /// <summary>The mark rounded at the end of leg i + 1: the course marks (round and round in Training), then the finish.</summary>
         public CourseMark GetMarkByLeg(string fleet, Track track, int i)
         {
             List<CourseMark> path = CoursePath(fleet);
-            int k = LapIndex(i + 1, path.Count);
+            int k = PathIndex(i + 1, path.Count - 2, track.Legs);
             return k < path.Count ? path[k] : null;
         }
 
-        /// <summary>Course metres from the end of the leg (0: the start) to the finish, along the boat's fleet course.</summary>
+        /// <summary>
+        /// Course metres from the end of the leg (0: the start) to the finish, along the boat's fleet
+        /// course: in Training from the mark ending the leg through the rest of that lap's marks,
+        /// then on to the finish (as if the boat finishes after this lap).
+        /// </summary>
         public double DistanceToFinishFromEndOfLeg(int leg, Track track)
         {
             List<CourseMark> path = CoursePath(track.Owner.Trackee.Fleet);
             double metres = 0;
-            for (int k = LapIndex(Math.Max(leg, 0), path.Count); k + 1 < path.Count; k++)
+            for (int k = PathIndex(Math.Max(leg, 0), path.Count - 2, track.Legs); k + 1 < path.Count; k++)
                 metres += TtMath.ComputeDistance(path[k].Lat, path[k].Lon, path[k + 1].Lat, path[k + 1].Lon);
             return metres;
         }
@@ -287,12 +291,15 @@ namespace SelnoRa.Model
         }
 
         /// <summary>
-        /// The place in the path of the mark that ends leg k. A Training event goes round again
-        /// after the finish for each lap; otherwise past the finish is past the path.
+        /// The place in the path (start, n course marks, finish) of the mark or line that ends leg k
+        /// of the legs. In Training the marks go round and round (boundary k rounds mark
+        /// (k - 1) % n) until the legs' finish crossing; past the finish is past the path.
         /// </summary>
-        private int LapIndex(int k, int count)
+        internal int PathIndex(int k, int n, Legs legs)
         {
-            return k >= count && _type == EventType.Training ? (k - 1) % (count - 1) + 1 : k;
+            if (_type != EventType.Training || n == 0 || k == 0)
+                return k;
+            return legs.Finished && k >= legs.Count - 1 ? n + 2 + k - legs.Count : (k - 1) % n + 1;
         }
 
         /// <summary>The boat's result; a finish for a boat without one; null for no boat.</summary>

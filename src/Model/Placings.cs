@@ -46,10 +46,11 @@ namespace SelnoRa.Model
         public static PlaceRank ComputePlaceRank(EventData ed, int tdIx, TrackData td, int trackIndex)
         {
             Result result = ed.GetResult(td) ?? new Result();
-            int laps = td.IsActive ? td.LapsDone(td.CurrentTrack.GetLeg(trackIndex), ed) : 0;
+            int legsDone = td.IsActive ? td.CurrentTrack.GetLeg(trackIndex) : 0;
+            bool finished = td.FinishBoundary(legsDone) >= 0;
             TimeSpan finishTime = td.PredictedFinishTime(trackIndex, ed);
-            double score = finishTime.TotalSeconds + (laps > 0 ? result.PenaltySeconds : 0);
-            return new PlaceRank(tdIx, score, finishTime, laps > 0, result, laps);
+            double score = finishTime.TotalSeconds + (finished ? result.PenaltySeconds : 0);
+            return new PlaceRank(tdIx, score, finishTime, finished, result, td.LapsDone(legsDone, ed));
         }
 
         /// <summary>The scratch rank's score corrected by the boat's handicap over the course distance.</summary>

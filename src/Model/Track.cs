@@ -70,7 +70,7 @@ namespace SelnoRa.Model
                     + string.Join(" ", cycle.Select(t => string.Join(",", t)));
                 if (_legs == null || key != _legsKey)
                 {
-                    _legs = new Legs(FindLegs(ed, cycle));
+                    _legs = FindLegs(ed, cycle);
                     _legsKey = key;
                 }
                 return _legs;
@@ -112,37 +112,44 @@ namespace SelnoRa.Model
                 : new[] { m.Lat, m.Lon, m.Lat, m.Lon }).ToList();
         }
 
-        /// <summary>
-        /// The segment that ends leg k (0: the start line). A Training event goes round again after
-        /// the finish; otherwise null past the finish.
-        /// </summary>
+        /// <summary>The segment that ends leg k (0: the start line, see EventData.PathIndex); null past the finish.</summary>
         internal double[] Target(int k)
         {
             EventData ed = _owner.List.EventData;
             List<double[]> cycle = Cycle(ed);
             if (cycle == null) return null;
-            if (k >= cycle.Count && ed.Type == EventData.EventType.Training)
-                k = (k - 1) % (cycle.Count - 1) + 1;
+            k = ed.PathIndex(k, cycle.Count - 2, Legs);
             return k < cycle.Count ? cycle[k] : null;
         }
 
         /// <summary>
         /// Boundary 0 is the first fix at or after the fleet's start time within MarkRadius of the
-        /// start line; each next one the first later fix within MarkRadius of the next mark or line.
+        /// start line; each next one the first later fix within MarkRadius of the next mark, and
+        /// after the last mark the finish line, which ends the search. In Training the marks go
+        /// round and round: at the end of each lap the first fix near the finish line (a tie goes
+        /// to it) or the first mark decides between finishing and the next lap.
         /// </summary>
-        private List<int> FindLegs(EventData ed, List<double[]> cycle)
+        private Legs FindLegs(EventData ed, List<double[]> cycle)
         {
             var found = new List<int>();
-            if (cycle == null) return found;
+            if (cycle == null) return new Legs(found, false);
             DateTime start = Start(ed);
-            int i = 0;
-            for (double[] target = Target(0); target != null; target = Target(found.Count))
+            int n = cycle.Count - 2;
+            bool laps = ed.Type == EventData.EventType.Training && n > 0;
+            for (int i = 0; i < _fixes.Count; i++)
             {
-                while (i < _fixes.Count && (_fixes[i].utc < start || _fixes[i].DistanceTo(target) > MarkRadius)) i++;
-                if (i == _fixes.Count) break;
-                found.Add(i++);
+                if (_fixes[i].utc < start) continue;
+                int k = found.Count;
+                bool finishNext = laps ? k > 1 && (k - 1) % n == 0 : k == n + 1;
+                if (finishNext && _fixes[i].DistanceTo(cycle[n + 1]) <= MarkRadius)
+                {
+                    found.Add(i);
+                    return new Legs(found, true);
+                }
+                if ((laps || !finishNext) && _fixes[i].DistanceTo(cycle[k == 0 ? 0 : (k - 1) % n + 1]) <= MarkRadius)
+                    found.Add(i);
             }
-            return found;
+            return new Legs(found, false);
         }
 
         /// <summary>The tack of the step from fix index to the next (the last fix: the step to it); Port with unknown wind.</summary>
@@ -212,7 +219,10 @@ namespace SelnoRa.Model
     {
         private readonly List<int> _boundaries;
 
-        internal Legs(List<int> boundaries) { _boundaries = boundaries; }
+        internal Legs(List<int> boundaries, bool finished) { _boundaries = boundaries; Finished = finished; }
+
+        /// <summary>True when the last boundary is the finish crossing.</summary>
+        internal bool Finished { get; }
 
         /// <summary>Track index of boundary index (0 the start, then each mark, then the finish).</summary>
         public int this[int index] { get { return _boundaries[index]; } }

@@ -37,7 +37,7 @@ namespace SelnoRa.Model
         {
             get
             {
-                int boundary = FinishBoundary(CurrentTrack.Legs.Count, List.EventData);
+                int boundary = FinishBoundary(CurrentTrack.Legs.Count);
                 return boundary < 0 ? TimeSpan.Zero : CurrentTrack[CurrentTrack.Legs[boundary]].utc - StartUtc;
             }
         }
@@ -57,7 +57,7 @@ namespace SelnoRa.Model
         {
             if (!IsActive)
                 return Unknown;
-            int boundary = FinishBoundary(CurrentTrack.GetLeg(trackIndex), eventData);
+            int boundary = FinishBoundary(CurrentTrack.GetLeg(trackIndex));
             if (boundary >= 0)
                 return CurrentTrack[CurrentTrack.Legs[boundary]].utc - StartUtc;
             return Predict(trackIndex, CurrentTrack[trackIndex].DistanceToFinish, eventData);
@@ -75,19 +75,24 @@ namespace SelnoRa.Model
             return Predict(track.LastIndex, toLegEnd, eventData);
         }
 
-        /// <summary>Laps completed with legsDone boundaries: one for a finished course, any number in Training.</summary>
+        /// <summary>
+        /// Laps completed with legsDone boundaries: in Training the rounds of the course marks
+        /// after the start (the finish not counted); otherwise one for a finish.
+        /// </summary>
         internal int LapsDone(int legsDone, EventData eventData)
         {
-            int lapLegs = eventData.GetCourse(Trackee.Fleet).Length + 1;
-            int laps = Math.Max(0, legsDone - 1) / lapLegs;
-            return eventData.Type == EventData.EventType.Training ? laps : Math.Min(laps, 1);
+            int n = eventData.GetCourse(Trackee.Fleet).Length;
+            int finish = FinishBoundary(legsDone) < 0 ? 0 : 1;
+            if (eventData.Type != EventData.EventType.Training || n == 0)
+                return finish;
+            return Math.Max(0, legsDone - 1 - finish) / n;
         }
 
-        /// <summary>The Legs index of the last finish crossing among legsDone boundaries; -1 when none.</summary>
-        private int FinishBoundary(int legsDone, EventData eventData)
+        /// <summary>The Legs index of the finish crossing when it is among legsDone boundaries; -1 when not.</summary>
+        internal int FinishBoundary(int legsDone)
         {
-            int laps = LapsDone(legsDone, eventData);
-            return laps == 0 ? -1 : laps * (eventData.GetCourse(Trackee.Fleet).Length + 1);
+            Legs legs = CurrentTrack.Legs;
+            return legs.Finished && legsDone >= legs.Count ? legs.Count - 1 : -1;
         }
 
         /// <summary>Elapsed at trackIndex plus metresToGo at the average course speed so far.</summary>

@@ -198,12 +198,13 @@ namespace SelnoRa.Reports.Tests
         {
             var report = new ReportMarkRoundings(TestRace.Load(training: true), new DesktopReportFormatter("Mark Roundings"));
             var counts = ((DesktopReportFormatter)report.Formatter).Document.SelectNodes("//Table/Rows/Row").Cast<XmlNode>()
-                .Select(r => r.SelectNodes("Cell")).ToDictionary(c => c[0].InnerText, c => c[3].InnerText + " " + c[4].InnerText);
-            // Alpha and Bravo sail A B twice; Charlie once; Delta's rounding of A, on its last leg, is not counted
-            Assert.Equal("2 2", counts["Alpha"]);
-            Assert.Equal("2 2", counts["Bravo"]);
-            Assert.Equal("1 1", counts["Charlie"]);
-            Assert.Equal("0 0", counts["Delta"]);
+                .Select(r => r.SelectNodes("Cell")).ToDictionary(c => c[0].InnerText, c => c[2].InnerText + " " + c[3].InnerText + " " + c[4].InnerText);
+            // Alpha and Bravo sail A B twice, then finish; Charlie once; Delta's rounding of A, on its
+            // last leg, is not counted and it has no finish time
+            Assert.Equal("12:30 2 2", counts["Alpha"]);
+            Assert.Equal("10:00 2 2", counts["Bravo"]);
+            Assert.Equal("13:20 1 1", counts["Charlie"]);
+            Assert.Equal(" 0 0", counts["Delta"]);
         }
     }
 }

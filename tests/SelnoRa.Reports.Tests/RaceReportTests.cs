@@ -54,14 +54,19 @@ namespace SelnoRa.Reports.Tests
         [Fact]
         public void TrainingResultsRankMoreLapsFirst()
         {
-            var r = new ReportRaceResults(TestRace.Load(training: true), new DesktopReportFormatter("Race Results"));
+            TrackDataList list = TestRace.Load(training: true);
+            var r = new ReportRaceResults(list, new DesktopReportFormatter("Race Results"));
             Assert.Equal(new[]
             {
-                "1||Bravo|J24 5|" + Tod(800) + "|1|2|06:40",
-                "2||Alpha|J24 5|" + Tod(1000) + "|2|2|08:20",
+                "1||Bravo|J24 5|" + Tod(600) + "|1|2|05:00",
+                "2||Alpha|J24 5|" + Tod(750) + "|2|2|06:15",
                 "3||Charlie|J24 7|" + Tod(800) + "|3|1|13:20",
                 "5|DNF|Delta|J24 5|-|4|0|-"
             }, Rows(r));
+            // Bravo at its second A (fix 20, 400 s): one lap done, not finished; predicted as if it
+            // finished after this lap: 1000 m to go (B, then the finish) after 1000 m made, so 800 s.
+            PlaceRank bravo = Placings.ComputePlaceRank(list.EventData, 1, list[1], 20);
+            Assert.Equal((1, false, 800.0), (bravo.LapCount, bravo.Finished, Math.Round(bravo.Score, 3)));
         }
 
         [Fact]

@@ -26,8 +26,9 @@ namespace SelnoRa.Reports.Tests
     /// rating (tod s/nm * 2000/1852): Alpha 500, Bravo 300.5, Charlie 810.5, Delta 430.5.
     /// fleets: Alpha, Bravo in "Red" (start 10:00); Charlie, Delta in "Blue" (start 10:05, all
     ///   their times 300 s later).
-    /// training: Training event; Alpha and Bravo sail the course twice (finish 1000 / 800 s,
-    ///   2 laps), Charlie once, Delta as above.
+    /// training: Training event; Alpha and Bravo sail A B A B then cross the finish (3000 m:
+    ///   Alpha B 375 and 625, finish 750; Bravo B 300 and 500, finish 600; 2 laps), Charlie
+    ///   A B finish (1 lap), Delta as above.
     /// stat: custom stat "heel" on every fix: 10 while heading north (and the first fix), 20 heading south.
     /// </summary>
     internal static class TestRace
@@ -69,7 +70,7 @@ namespace SelnoRa.Reports.Tests
             foreach (var b in Boats)
             {
                 double[] route = b.Name == "Delta" ? new double[] { 0, 1000, 700 }
-                    : training && b.Name != "Charlie" ? new double[] { 0, 1000, 500, 0, 1000, 500, 0 } : new double[] { 0, 1000, 500, 0 };
+                    : training && b.Name != "Charlie" ? new double[] { 0, 1000, 500, 1000, 500, 0 } : new double[] { 0, 1000, 500, 0 };
                 DateTime t0 = Start.AddSeconds(fleets && b.Blue ? 300 : 0);
                 sb.Append("<Boat name=\"" + b.Name + "\" details=\"J24 " + b.Name.Length + "\" fleet=\"" + (fleets ? (b.Blue ? "Blue" : "Red") : "")
                     + "\"><Handicap course=\"\" tcc=\"" + b.Tcc + "\" tod=\"" + b.Tod + "\"/>");

@@ -111,14 +111,17 @@ namespace SelnoRa.Reports.Tests
         [Fact]
         public void LapTimesEndALapEveryCourseLengthOfLegs()
         {
-            // Legs: start, A, B, finish, A, B, finish. The report ends lap i at Legs[2 i]: B, then A.
-            var r = new ReportLapTimes(TestRace.Load(training: true), new DesktopReportFormatter("Lap Times"));
+            // Legs: start, A, B, A, B, finish; lap i ends at Legs[2 i], the i-th B. The race is at its
+            // end as RaceAPI leaves it (GotoLast), so placings are at Charlie's finish (800 s).
+            TrackDataList list = TestRace.Load(training: true);
+            list.GotoLast();
+            var r = new ReportLapTimes(list, new DesktopReportFormatter("Lap Times"));
             Assert.Equal(new[] { "Name", "Details", "Place", "Status", "Finish", "Lap Time", "Lap 1", "Lap 2" },
                 Doc(r).SelectNodes("//Heading").Cast<XmlNode>().Select(h => h.InnerText));
             Assert.Equal(new[]
             {
-                "Bravo|J24 5|1||13:20|06:40|05:00|05:00",
-                "Alpha|J24 5|2||16:40|08:20|06:15|06:15",
+                "Bravo|J24 5|1||10:00|05:00|05:00|03:20",
+                "Alpha|J24 5|2||12:30|06:15|06:15|04:10",
                 "Charlie|J24 7|3||13:20|14:20|10:00|-",
                 "Delta|J24 5|4|DNF|07:30|(07:30)|-|-"
             }, Rows(r));
