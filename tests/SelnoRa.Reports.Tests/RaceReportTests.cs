@@ -10,14 +10,6 @@ namespace SelnoRa.Reports.Tests
     /// <summary>Race reports and placings on TestRace (its comment holds the hand-worked times).</summary>
     public class RaceReportTests
     {
-        /// <summary>The rows of a report's table, cells joined by "|".</summary>
-        private static string[] Rows(ReportWriter report, int table = 0)
-        {
-            XmlNode t = ((DesktopReportFormatter)report.Formatter).Document.SelectNodes("//Table")[table];
-            return t.SelectNodes("Rows/Row").Cast<XmlNode>()
-                .Select(r => string.Join("|", r.SelectNodes("Cell").Cast<XmlNode>().Select(c => c.InnerText))).ToArray();
-        }
-
         /// <summary>The time of day (local) at seconds after TestRace's start, as the reports print it.</summary>
         private static string Tod(double seconds)
         {
@@ -40,15 +32,15 @@ namespace SelnoRa.Reports.Tests
                 "2||Alpha|J24 5|" + Tod(500) + "|08:20|2",
                 "3||Charlie|J24 7|" + Tod(800) + "|13:20|3",
                 "5|DNF|Delta|J24 5|-|-|4"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
         public void RaceResultsOfTwoFleetsShowTheStartOffset()
         {
             var r = new ReportRaceResults(TestRace.Load(fleets: true), new DesktopReportFormatter("Race Results"));
-            Assert.Equal(new[] { "1||Bravo|J24 5|00:00|" + Tod(400) + "|06:40|1", "2||Alpha|J24 5|00:00|" + Tod(500) + "|08:20|2" }, Rows(r, 0));
-            Assert.Equal(new[] { "1||Charlie|J24 7|05:00|" + Tod(1100) + "|13:20|1", "3|DNF|Delta|J24 5|05:00|-|-|2" }, Rows(r, 1));
+            Assert.Equal(new[] { "1||Bravo|J24 5|00:00|" + Tod(400) + "|06:40|1", "2||Alpha|J24 5|00:00|" + Tod(500) + "|08:20|2" }, TestRace.Rows(r, 0));
+            Assert.Equal(new[] { "1||Charlie|J24 7|05:00|" + Tod(1100) + "|13:20|1", "3|DNF|Delta|J24 5|05:00|-|-|2" }, TestRace.Rows(r, 1));
         }
 
         [Fact]
@@ -62,7 +54,7 @@ namespace SelnoRa.Reports.Tests
                 "2||Alpha|J24 5|" + Tod(750) + "|2|2|06:15",
                 "3||Charlie|J24 7|" + Tod(800) + "|3|1|13:20",
                 "5|DNF|Delta|J24 5|-|4|0|-"
-            }, Rows(r));
+            }, TestRace.Rows(r));
             // Bravo at its second A (fix 20, 400 s): one lap done, not finished; predicted as if it
             // finished after this lap: 1000 m to go (B, then the finish) after 1000 m made, so 800 s.
             PlaceRank bravo = Placings.ComputePlaceRank(list.EventData, 1, list[1], 20);
@@ -79,7 +71,7 @@ namespace SelnoRa.Reports.Tests
                 "2||Bravo|J24 5|" + Tod(400) + "|1|06:40|08:40|2",
                 "3||Charlie|J24 7|" + Tod(800) + "|3|13:20|10:45|3",
                 "5|DNF|Delta|J24 5|-|4|-|(06:45)|4"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -92,7 +84,7 @@ namespace SelnoRa.Reports.Tests
                 "Delta|J24 5|2|(07:30)|2|03:45|-|-",
                 "Alpha|J24 5|3|08:20|3|04:10|2|06:15|3|08:20",
                 "Charlie|J24 7|4|13:20|4|06:40|3|10:00|4|14:20"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -105,7 +97,7 @@ namespace SelnoRa.Reports.Tests
                 "Alpha|J24 5|1.0000|3|08:20|2|08:20|2|1|1",
                 "Bravo|J24 5|1.3000|1|06:40|3|08:40|3|2|2",
                 "Charlie|J24 7|0.7500|4|13:20|4|10:45|4|3|3"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -118,7 +110,7 @@ namespace SelnoRa.Reports.Tests
                 "Alpha|J24 5|3|2|2|0|-1|0",
                 "Bravo|J24 5|1|3|3|0|-1|0",
                 "Charlie|J24 7|4|4|4|0|-1|0"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -132,7 +124,7 @@ namespace SelnoRa.Reports.Tests
                 "Alpha|J24 5|3|08:20|2|08:20|+01:34|+00:47",
                 "Bravo|J24 5|1|06:40|3|08:40|+01:54|+00:57",
                 "Charlie|J24 7|4|13:20|4|10:45|+03:59|+01:37"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -142,7 +134,7 @@ namespace SelnoRa.Reports.Tests
             TrackDataList list = TestRace.Load();
             var r = new ReportCurrentPlacings(list, true, new DesktopReportFormatter("Current Placings"));
             Assert.Equal(new[] { "Bravo|1|3|0|0|0|00:00", "Delta|2|1|0|700|700|00:00", "Alpha|3|2|0|0|0|00:00", "Charlie|4|4|0|0|0|00:00" },
-                Rows(r).Select(row => string.Join("|", row.Split('|').Where((c, i) => i != 1 && i < 8))).ToArray());
+                TestRace.Rows(r).Select(row => string.Join("|", row.Split('|').Where((c, i) => i != 1 && i < 8))).ToArray());
         }
 
         [Fact]

@@ -66,11 +66,7 @@ namespace SelnoRa.Reports.Tests
                     sb.Append($"<Fix utc='{Start.AddSeconds(int.Parse(f[0])):yyyy-MM-ddTHH:mm:ssZ}' lat='{f[1]}' lon='{f[2]}'/>");
                 sb.Append("</Boat>");
             }
-            var doc = new XmlDocument();
-            doc.LoadXml(sb.Append("</Race>").ToString());
-            var list = new TrackDataList();
-            list.LoadRace(doc.DocumentElement);
-            return list;
+            return TestRace.Load(sb.Append("</Race>").ToString());
         }
 
         private static XmlDocument Report(TrackDataList list, string name)

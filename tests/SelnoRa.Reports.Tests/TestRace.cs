@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using SelnoRa.Model;
@@ -44,11 +45,25 @@ namespace SelnoRa.Reports.Tests
 
         internal static TrackDataList Load(bool fleets = false, bool training = false, bool stat = false, string handicap = "tcc")
         {
+            return Load(Xml(fleets, training, stat, handicap));
+        }
+
+        /// <summary>A list loaded from a race in the race form.</summary>
+        internal static TrackDataList Load(string xml)
+        {
             var doc = new XmlDocument();
-            doc.LoadXml(Xml(fleets, training, stat, handicap));
+            doc.LoadXml(xml);
             var list = new TrackDataList();
             list.LoadRace(doc.DocumentElement);
             return list;
+        }
+
+        /// <summary>The rows of a report's table, cells joined by "|".</summary>
+        internal static string[] Rows(ReportWriter report, int table = 0)
+        {
+            XmlNode t = ((DesktopReportFormatter)report.Formatter).Document.SelectNodes("//Table")[table];
+            return t.SelectNodes("Rows/Row").Cast<XmlNode>()
+                .Select(r => string.Join("|", r.SelectNodes("Cell").Cast<XmlNode>().Select(c => c.InnerText))).ToArray();
         }
 
         internal static string Xml(bool fleets = false, bool training = false, bool stat = false, string handicap = "tcc")

@@ -24,22 +24,6 @@ namespace SelnoRa.Reports.Tests
 
         private static XmlDocument Doc(ReportWriter report) { return ((DesktopReportFormatter)report.Formatter).Document; }
 
-        /// <summary>The rows of a report's table, cells joined by "|".</summary>
-        private static string[] Rows(ReportWriter report, int table = 0)
-        {
-            return Doc(report).SelectNodes("//Table")[table].SelectNodes("Rows/Row").Cast<XmlNode>()
-                .Select(r => string.Join("|", r.SelectNodes("Cell").Cast<XmlNode>().Select(c => c.InnerText))).ToArray();
-        }
-
-        private static TrackDataList Load(string xml)
-        {
-            var doc = new XmlDocument();
-            doc.LoadXml(xml);
-            var list = new TrackDataList();
-            list.LoadRace(doc.DocumentElement);
-            return list;
-        }
-
         private static string P(double x, double y)
         {
             double lon = -1.3 + x / (TestRace.MetresPerDegree * Math.Cos(50.8 * Math.PI / 180));
@@ -66,12 +50,12 @@ namespace SelnoRa.Reports.Tests
                 "Delta|1000|03:45|03:22|0|0|15.98|15.98|15.98|15.98|10.0",
                 "Alpha|1000|04:10|04:10|0|0|14.40|14.40|14.40|14.40|10.0",
                 "Charlie|1000|06:40|05:00|0|0|9.00|9.00|9.00|9.00|10.0"
-            }, Rows(r));
+            }, TestRace.Rows(r));
             Assert.Equal(new[] { "Upwind Stbd", "Downwind Stbd", "Downwind Stbd" },
                 Doc(r).SelectNodes("//Table/@desc").Cast<XmlNode>().Select(a => a.Value));
             // Leg 2 runs from the fix at A (heel 10) to the fix at B: (10 + 5 * 20) / 6; Delta has no leg 2.
-            Assert.Equal(new[] { "Bravo|500|01:40", "Alpha|500|02:05", "Charlie|500|03:20" }, Rows(r, 1).Select(x => string.Join("|", x.Split('|').Take(3))));
-            Assert.EndsWith("|18.3", Rows(r, 1)[1]);
+            Assert.Equal(new[] { "Bravo|500|01:40", "Alpha|500|02:05", "Charlie|500|03:20" }, TestRace.Rows(r, 1).Select(x => string.Join("|", x.Split('|').Take(3))));
+            Assert.EndsWith("|18.3", TestRace.Rows(r, 1)[1]);
         }
 
         [Fact]
@@ -79,7 +63,7 @@ namespace SelnoRa.Reports.Tests
         {
             // Echo beats to A: NE (port) 424 m in 100 s, then NW and N (starboard), and stops at A.
             string echo = Boat("Echo", 0, 0, 0, 150, 150, 50, 300, 300, 100, 0, 600, 200, 0, 1000, 300);
-            TrackDataList list = Load(TestRace.Xml(stat: true).Replace("</Race>", echo + "</Race>"));
+            TrackDataList list = TestRace.Load(TestRace.Xml(stat: true).Replace("</Race>", echo + "</Race>"));
             var r = new ReportTacksTable(list, new DesktopReportFormatter("Tacks Summary"));
             // A leg's run ends at the fix before the next boundary and is measured to that boundary.
             Assert.Equal(new[]
@@ -88,7 +72,7 @@ namespace SelnoRa.Reports.Tests
                 "Leg 2 Downwind Stbd|01 Stbd|500|02:05|0|180|14.40|14.40|14.40|14.40|14.40|18.3",
                 "Leg 3 Downwind Stbd|01 Stbd|500|02:05|0|180|14.40|14.40|14.40|14.40|14.40|20.0",
                 "Finish|01 Stbd|0|00:00|0|0|0.00|0.00|0.00|0.00|0.00|20.0"
-            }, Rows(r, 0));
+            }, TestRace.Rows(r, 0));
             // Run 2: 424 + 400 m, bearing 337 (atan 300/700), 23 degrees off it to starboard going N;
             // VMG wind 14.84 * cos 23.2; VMG course (1761.6 - 1000) m in 200 s. The leg keeps its first name.
             Assert.Equal(new[]
@@ -96,16 +80,16 @@ namespace SelnoRa.Reports.Tests
                 "Leg 1 Upwind Port|01 Port|424|01:40|0|45|10.80|8.58|15.27|15.27|15.27|-",
                 "Leg 1 Upwind Port|02 Stbd|824|03:20|23|337|13.64|13.71|14.84|14.40|15.27|-",
                 "Leg 2 Upwind Stbd|01 Stbd|0|00:00|0|0|0.00|0.00|0.00|0.00|0.00|-"
-            }, Rows(r, 4));
+            }, TestRace.Rows(r, 4));
         }
 
         [Fact]
         public void MarkRoundingsGiveATablePerFleet()
         {
             var r = new ReportMarkRoundings(TestRace.Load(fleets: true), new DesktopReportFormatter("Mark Roundings"));
-            Assert.Equal(new[] { "Bravo|J24 5|06:40|1|1", "Alpha|J24 5|08:20|1|1" }, Rows(r, 0));
+            Assert.Equal(new[] { "Bravo|J24 5|06:40|1|1", "Alpha|J24 5|08:20|1|1" }, TestRace.Rows(r, 0));
             // Blue is ranked at Charlie's last fix: Delta's predicted 450.5 s before Charlie's 800 + 60.
-            Assert.Equal(new[] { "Delta|J24 5||0|0", "Charlie|J24 7|13:20|1|1" }, Rows(r, 1));
+            Assert.Equal(new[] { "Delta|J24 5||0|0", "Charlie|J24 7|13:20|1|1" }, TestRace.Rows(r, 1));
         }
 
         [Fact]
@@ -124,7 +108,7 @@ namespace SelnoRa.Reports.Tests
                 "Alpha|J24 5|2||12:30|06:15|06:15|04:10",
                 "Charlie|J24 7|3||13:20|14:20|10:00|-",
                 "Delta|J24 5|4|DNF|07:30|(07:30)|-|-"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -138,7 +122,7 @@ namespace SelnoRa.Reports.Tests
                 "Delta|J24 5|2|(07:30)|03:45|(01:52)",
                 "Alpha|J24 5|3|08:20|04:10|02:05|02:05",
                 "Charlie|J24 7|4|13:20|06:40|03:20|03:20"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -151,7 +135,7 @@ namespace SelnoRa.Reports.Tests
                 "Delta|J24 5|2|(07:30)|00:25|(00:12)",
                 "Alpha|J24 5|3|08:20|00:50|00:25|00:25",
                 "Charlie|J24 7|4|13:20|03:20|01:40|01:40"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -165,7 +149,7 @@ namespace SelnoRa.Reports.Tests
                 "Delta|J24 5|2|2|0|-",
                 "Alpha|J24 5|3|3|0|-1|0",
                 "Charlie|J24 7|4|4|0|-1|0"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -179,7 +163,7 @@ namespace SelnoRa.Reports.Tests
                 "Delta|J24 5|2|(07:30)|(+00:50)|+00:25|(+00:12)",
                 "Alpha|J24 5|3|08:20|+01:40|+00:50|+00:25|+00:25",
                 "Charlie|J24 7|4|13:20|+07:40|+03:20|+01:40|+01:40"
-            }, Rows(r));
+            }, TestRace.Rows(r));
         }
 
         [Fact]
@@ -191,7 +175,7 @@ namespace SelnoRa.Reports.Tests
             // from A, then 40 m; 60 m short of the gate, then on it; 60 m past the finish line's end, then 10 m.
             string echo = Boat("Echo", 0, 0, -10, 0, -60, 0, 0, 0, 20, 70, 1000, 200, 0, 1040, 220,
                 100, 440, 300, 180, 500, 320, 110, 0, 380, 45, 10, 400);
-            TrackDataList list = Load(TestRace.Xml().Replace("<Course fleet=\"\" marks=\"A B\"/>", gate + "<Course fleet=\"\" marks=\"A 1S-1P\"/>")
+            TrackDataList list = TestRace.Load(TestRace.Xml().Replace("<Course fleet=\"\" marks=\"A B\"/>", gate + "<Course fleet=\"\" marks=\"A 1S-1P\"/>")
                 .Replace("</Race>", echo + "</Race>"));
             Track alpha = list[0].CurrentTrack, e = list[4].CurrentTrack;
             Assert.Equal(new[] { 0, 10, 15, 20 }, Enumerable.Range(0, alpha.Legs.Count).Select(i => alpha.Legs[i]));
