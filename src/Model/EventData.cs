@@ -341,7 +341,7 @@ namespace SelnoRa.Model
 
         internal static string Time(DateTime utc)
         {
-            return utc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            return utc.ToString("yyyy-MM-ddTHH:mm:ss.FFFFFFFZ", CultureInfo.InvariantCulture);
         }
 
         /// <summary>Sets attributes from name, value pairs.</summary>

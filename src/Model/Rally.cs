@@ -65,22 +65,22 @@ namespace SelnoRa.Model
                     GpsName = b.GetAttribute("gps"),
                     BoatName = b.GetAttribute("boat"),
                     SkipperName = b.GetAttribute("skipper"),
-                    SpeedKnots = Number(b, "knots"),
-                    LengthMeter = Number(b, "length"),
-                    StartOffset = (int)Number(b, "offset"),
+                    SpeedKnots = b.Number("knots", 0),
+                    LengthMeter = b.Number("length", 0),
+                    StartOffset = (int)b.Number("offset", 0),
                     CustomVal1 = b.GetAttribute("custom1"),
                     CustomVal2 = b.GetAttribute("custom2"),
                     JudgedResults = new List<RallyJudgedResult>()
                 };
                 foreach (XmlElement j in b.GetElementsByTagName("Judged"))
                 {
-                    double score = Number(j, "score");
+                    double score = j.Number("score", 0);
                     boat.JudgedResults.Add(new RallyJudgedResult { Score = score, reason = j.GetAttribute("reason") });
                     boat.JudgedPenalty += score;
                 }
                 // The penalty attribute, when there is one, stands for the sum of the judged scores.
                 if (b.HasAttribute("penalty"))
-                    boat.JudgedPenalty = Number(b, "penalty");
+                    boat.JudgedPenalty = b.Number("penalty", 0);
                 Boats.Add(boat);
             }
         }
@@ -111,13 +111,6 @@ namespace SelnoRa.Model
                 }
                 rally.AppendChild(b);
             }
-        }
-
-        /// <summary>A number attribute; 0 when missing.</summary>
-        private static double Number(XmlElement e, string name)
-        {
-            string s = e.GetAttribute(name);
-            return s == "" ? 0 : double.Parse(s, CultureInfo.InvariantCulture);
         }
     }
 
@@ -266,9 +259,9 @@ namespace SelnoRa.Model
                     LogRecord fix = track[i];
                     double xtd = double.MaxValue;
                     for (int p = 1; p < path.Count; p++)
-                        xtd = Math.Min(xtd, DistanceToSegment(fix, path[p - 1] ?? path[p], path[p]));
+                        xtd = Math.Min(xtd, Segment(fix, path[p - 1] ?? path[p], path[p]));
                     maxXtd = Math.Max(maxXtd, xtd);
-                    if (DistanceToSegment(fix, gate.GateA, gate.GateB) <= GateRadiusMetres)
+                    if (Segment(fix, gate.GateA, gate.GateB) <= GateRadiusMetres)
                         pass = i;
                 }
                 if (pass < 0)
@@ -299,16 +292,10 @@ namespace SelnoRa.Model
             return a == null || b == null ? 0 : TtMath.ComputeDistance(a.Lat, a.Lon, b.Lat, b.Lon);
         }
 
-        /// <summary>Metres from the fix to the segment a-b, on a flat projection around a.</summary>
-        private static double DistanceToSegment(LogRecord fix, CourseMark a, CourseMark b)
+        /// <summary>Metres from the fix to the segment a-b.</summary>
+        private static double Segment(LogRecord fix, CourseMark a, CourseMark b)
         {
-            const double metresPerDegree = 6371000 * Math.PI / 180;
-            double k = Math.Cos(a.Lat * Math.PI / 180) * metresPerDegree;
-            double bx = (b.Lon - a.Lon) * k, by = (b.Lat - a.Lat) * metresPerDegree;
-            double px = (fix.lon - a.Lon) * k, py = (fix.lat - a.Lat) * metresPerDegree;
-            double length2 = bx * bx + by * by;
-            double t = length2 == 0 ? 0 : Math.Clamp((px * bx + py * by) / length2, 0, 1);
-            return Math.Sqrt((px - t * bx) * (px - t * bx) + (py - t * by) * (py - t * by));
+            return fix.DistanceTo(new[] { a.Lat, a.Lon, b.Lat, b.Lon });
         }
     }
 

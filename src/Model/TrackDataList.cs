@@ -13,7 +13,6 @@ namespace SelnoRa.Model
     {
         public enum LiveStatus { None, PreStart, Active }
 
-        private const string TimeFormat = "yyyy-MM-ddTHH:mm:ss.FFFFFFFZ";
         private readonly List<TrackData> _tracks = new List<TrackData>();
         private readonly List<StatDictionary.StatDef> _customStats = new List<StatDictionary.StatDef>();
         private readonly Dictionary<string, Placings> _placings = new Dictionary<string, Placings>();
@@ -145,7 +144,7 @@ namespace SelnoRa.Model
                     Details = boat.GetAttribute("details"),
                     Fleet = boat.GetAttribute("fleet"),
                     IsCompetitor = boat.GetAttribute("competitor") != "false",
-                    SpeedKmh = ReadDouble(boat, "speedKmh", 0)
+                    SpeedKmh = boat.Number("speedKmh", 0)
                 };
                 if (boat.HasAttribute("moniker"))
                     trackee.Moniker = boat.GetAttribute("moniker");
@@ -153,14 +152,14 @@ namespace SelnoRa.Model
                 foreach (XmlElement e in boat.ChildNodes.OfType<XmlElement>())
                 {
                     if (e.Name == "Handicap")
-                        trackee.Handicaps[e.GetAttribute("course")] = (ReadDouble(e, "tcc", 1.0), ReadDouble(e, "tod", 0));
+                        trackee.Handicaps[e.GetAttribute("course")] = (e.Number("tcc", 1.0), e.Number("tod", 0));
                     else if (e.Name == "Fix")
                     {
                         var rec = new LogRecord
                         {
-                            utc = DateTime.Parse(e.GetAttribute("utc"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
-                            lat = ReadDouble(e, "lat", 0),
-                            lon = ReadDouble(e, "lon", 0)
+                            utc = e.Time("utc", DateTime.MinValue),
+                            lat = e.Number("lat", 0),
+                            lon = e.Number("lon", 0)
                         };
                         foreach (XmlAttribute a in e.Attributes)
                             if (a.Name != "utc" && a.Name != "lat" && a.Name != "lon")
@@ -185,14 +184,14 @@ namespace SelnoRa.Model
                 race.AppendChild(_eventData.ToXml(doc));
             foreach (StatDictionary.StatDef def in _customStats)
             {
-                XmlElement stat = Append(race, "Stat");
+                XmlElement stat = race.Add("Stat");
                 stat.SetAttribute("key", def.Key);
                 stat.SetAttribute("name", def.LongName);
             }
             foreach (TrackData td in _tracks)
             {
                 Trackee t = td.Trackee;
-                XmlElement boat = Append(race, "Boat");
+                XmlElement boat = race.Add("Boat");
                 boat.SetAttribute("name", t.Name);
                 boat.SetAttribute("details", t.Details);
                 boat.SetAttribute("fleet", t.Fleet);
@@ -201,7 +200,7 @@ namespace SelnoRa.Model
                 boat.SetAttribute("speedKmh", t.SpeedKmh.ToString(CultureInfo.InvariantCulture));
                 foreach (var h in t.Handicaps)
                 {
-                    XmlElement e = Append(boat, "Handicap");
+                    XmlElement e = boat.Add("Handicap");
                     e.SetAttribute("course", h.Key);
                     e.SetAttribute("tcc", h.Value.Tcc.ToString(CultureInfo.InvariantCulture));
                     e.SetAttribute("tod", h.Value.Tod.ToString(CultureInfo.InvariantCulture));
@@ -210,8 +209,8 @@ namespace SelnoRa.Model
                 for (int i = track.FirstIndex; i <= track.LastIndex; i++)
                 {
                     LogRecord rec = track[i];
-                    XmlElement fix = Append(boat, "Fix");
-                    fix.SetAttribute("utc", rec.utc.ToString(TimeFormat, CultureInfo.InvariantCulture));
+                    XmlElement fix = boat.Add("Fix");
+                    fix.SetAttribute("utc", XmlForm.Time(rec.utc));
                     fix.SetAttribute("lat", rec.lat.ToString(CultureInfo.InvariantCulture));
                     fix.SetAttribute("lon", rec.lon.ToString(CultureInfo.InvariantCulture));
                     foreach (var s in rec.Stats)
@@ -219,16 +218,6 @@ namespace SelnoRa.Model
                 }
             }
             return doc;
-        }
-
-        private static XmlElement Append(XmlElement parent, string name)
-        {
-            return (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name));
-        }
-
-        private static double ReadDouble(XmlElement e, string name, double fallback)
-        {
-            return e.HasAttribute(name) ? double.Parse(e.GetAttribute(name), CultureInfo.InvariantCulture) : fallback;
         }
     }
 }
