@@ -159,7 +159,13 @@ namespace SelnoRa.Model
             int i = Math.Min(index + 1, LastIndex);
             if (wind < 0 || i < 1) return LogTotals.Tack.Port;
             double bearing = TtMath.ComputeAngle(_fixes[i - 1].lat, _fixes[i - 1].lon, _fixes[i].lat, _fixes[i].lon);
-            return TtMath.Veer(bearing, wind) < 0 ? LogTotals.Tack.Port : LogTotals.Tack.Starboard;
+            return TackOf(TtMath.Veer(bearing, wind));
+        }
+
+        /// <summary>Port when the wind comes over the port side (the wind veers left of the bearing).</summary>
+        private static LogTotals.Tack TackOf(double veer)
+        {
+            return veer < 0 ? LogTotals.Tack.Port : LogTotals.Tack.Starboard;
         }
 
         /// <summary>True when fixes a and b are in the same leg and on the same tack.</summary>
@@ -207,7 +213,7 @@ namespace SelnoRa.Model
             if (wind >= 0)
             {
                 double veer = TtMath.Veer(t.Bearing, wind);
-                t.SailingTack = veer < 0 ? LogTotals.Tack.Port : LogTotals.Tack.Starboard;
+                t.SailingTack = TackOf(veer);
                 double off = Math.Abs(veer);
                 t.SailingAspect = off < 70 ? LogTotals.Aspect.Upwind : off > 110 ? LogTotals.Aspect.Downwind : LogTotals.Aspect.Reach;
             }
