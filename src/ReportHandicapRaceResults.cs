@@ -163,7 +163,7 @@ namespace SelnoRa.Reports
                     aRow.Add(pr.LapCount.ToString());
                     if (pr.Finished)
                     {
-                        aRow.Add(FormatTime((int)ts.TotalSeconds, true, false));
+                        aRow.Add(FormatTime((int)ts.TotalSeconds / Math.Max(1, pr.LapCount), true, false));
                     }
                     else if (pr.SourceRank.LapCount > 0)
                     {

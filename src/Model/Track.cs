@@ -13,6 +13,7 @@ namespace SelnoRa.Model
         private readonly TrackData _owner;
         private readonly List<LogRecord> _fixes;
         private int _current;
+        private DateTime? _gotoUtc;
         private Legs _legs;
         private string _legsKey;
 
@@ -49,13 +50,17 @@ namespace SelnoRa.Model
         /// <summary>Moves the current fix, telling the list when it changes.</summary>
         public void Navigate(int index)
         {
+            if (_gotoUtc != null) { _gotoUtc = null; _owner.List.InvalidatePlacings(); }
             if (index == _current) return;
             int old = _current;
             _current = index;
             _owner.List.OnTrackNavigation(_owner, old, GetLeg(old), (int)TackAt(old), GetLeg(index), (int)TackAt(index));
         }
 
-        public void GotoTime(DateTime utc) { Navigate(IndexAt(utc)); }
+        public void GotoTime(DateTime utc) { Navigate(IndexAt(utc)); _gotoUtc = utc; _owner.List.InvalidatePlacings(); }
+
+        /// <summary>The time GotoTime went to, until the next move; else the current fix's time.</summary>
+        internal DateTime CurrentUtc { get { return _gotoUtc ?? CurrentRecord.utc; } }
 
         /// <summary>
         /// The boundaries, found again when the course, its marks or the start time change.

@@ -88,13 +88,13 @@ namespace SelnoRa.Model
 
         public LandMarks LandMarks { get { return new LandMarks(); } }
 
-        /// <summary>The fleet's placings at the time of CurrentTrack's current fix; kept until InvalidatePlacings.</summary>
+        /// <summary>The fleet's placings at CurrentTrack's current time (none without boats); kept until InvalidatePlacings.</summary>
         public Placings GetPlacings(string fleet)
         {
             Placings placings;
             if (!_placings.TryGetValue(fleet, out placings))
             {
-                placings = new Placings(this, fleet, CurrentTrack.CurrentRecord.utc);
+                placings = new Placings(this, fleet, CurrentTrack == null ? DateTime.MinValue : CurrentTrack.CurrentUtc);
                 _placings[fleet] = placings;
             }
             return placings;

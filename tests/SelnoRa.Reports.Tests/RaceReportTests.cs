@@ -75,6 +75,34 @@ namespace SelnoRa.Reports.Tests
         }
 
         [Fact]
+        public void HandicapTrainingResultsGiveTheTimeALap()
+        {
+            // Lap times: Alpha 750 / 2 laps, Bravo 600 / 2, Charlie 800 / 1; corrected (tcc): Alpha
+            // 750 / 2, Bravo 780 / 2, Charlie (800 + 60) * 0.75.
+            var r = new ReportHandicapRaceResults(TestRace.Load(training: true), new DesktopReportFormatter("Handicap Race Results"));
+            Assert.Equal(new[]
+            {
+                "1||Alpha|J24 5|" + Tod(750) + "|2|2|06:15|06:15|1",
+                "2||Bravo|J24 5|" + Tod(600) + "|1|2|05:00|06:30|2",
+                "3||Charlie|J24 7|" + Tod(800) + "|3|1|13:20|10:45|3",
+                "5|DNF|Delta|J24 5|-|4|0|-|(06:45)|4"
+            }, TestRace.Rows(r));
+        }
+
+        [Fact]
+        public void ResultsOfARaceWithNoBoatsHaveNoRows()
+        {
+            var list = new TrackDataList();
+            list.EventData = new EventData(EventData.EventType.Race, TestRace.Start, TimeSpan.FromHours(1), 50.8, -1.3);
+            foreach (ReportWriter r in new ReportWriter[] { new ReportRaceResults(list, new DesktopReportFormatter("Race Results")),
+                new ReportHandicapRaceResults(list, new DesktopReportFormatter("Handicap Race Results")) })
+            {
+                Assert.NotNull(((DesktopReportFormatter)r.Formatter).Document.SelectSingleNode("//Table/Headings"));
+                Assert.Empty(TestRace.Rows(r));
+            }
+        }
+
+        [Fact]
         public void ScratchLegPlacingsGiveEachLegsPlaceAndTime()
         {
             var r = new ReportLegPlacings(TestRace.Load(), new DesktopReportFormatter("Scratch Leg Placings"));

@@ -153,6 +153,17 @@ namespace SelnoRa.Reports.Tests
         }
 
         [Fact]
+        public void PositionGainsAt30SecondsAreTakenAtEachFleetsOwnStart()
+        {
+            // Alpha (Red) reaches 100 m at 15 s instead of 25 s: at 10:00:30 it leads Bravo (predicted
+            // 300 s against 400 s). After GotoLast the current track is Charlie (Blue, first fix 10:05:00).
+            var list = TestRace.Load(TestRace.Xml(fleets: true).Replace("10:00:25Z", "10:00:15Z"));
+            list.GotoLast();
+            var r = new ReportPositionGains(list, new DesktopReportFormatter("Positions Gained and Lost"));
+            Assert.Equal(new[] { "Bravo|J24 5|1|2|-1|0|0", "Alpha|J24 5|2|1|+1|0|0" }, TestRace.Rows(r, 0));
+        }
+
+        [Fact]
         public void TimeGainsCompareEachLegWithTheWinners()
         {
             // Charlie's race time has its 60 s penalty: 860 - 400.
