@@ -233,22 +233,22 @@ namespace SelnoRa.Reports
             // result straight away.
             if (meta.raceid != raceId) return null;
             TrackDataList tdList = new TrackDataList();
-            // The list carries the race id so that the completion handler can match the download
-            // to this request.
+            // The list carries the race id; the completion handler records the download under
+            // this request's id.
             tdList.Clear(raceId,"");
-            _wcs.LoadRaceWithAPI(tdList, raceId, "Race " + raceId);
+            int request = _wcs.LoadRaceWithAPI(tdList, raceId, "Race " + raceId);
             DateTime tstart = DateTime.Now;
             while (DateTime.Now < tstart + _timeout)
             {
                Thread.Sleep(500);
                lock (_loadedTdLists)
                {
-                  // Each result entry is removed once read, so a later LoadRace of the same race
-                  // waits for its own download.
-                  if (_loadedTdLists.ContainsKey(raceId))
+                  // Each result entry is removed once read, and a later LoadRace of the same race
+                  // (or a live update) has its own request id, so this waits for its own download.
+                  if (_loadedTdLists.ContainsKey(request))
                   {
-                     bool result = _loadedTdLists[raceId];
-                     _loadedTdLists.Remove(raceId);
+                     bool result = _loadedTdLists[request];
+                     _loadedTdLists.Remove(request);
                      // A failed download gives null, the same as a timeout.
                      return result ? new RaceAPI(tdList, meta, _timeout) : null;
                   }
@@ -285,11 +285,10 @@ namespace SelnoRa.Reports
          }
          else if (wcc.ServiceType == WebServer.ServiceType.LoadRaceById)    // Result of a race download request (we don't use context here)
          {
-            TrackDataList tdList = wcc.Context as TrackDataList;
             lock (_loadedTdLists)
             {
-               // A result for the same race id replaces any earlier one.
-               _loadedTdLists[tdList.RaceId] = wcc.StatusCode == HttpStatusCode.OK;
+               // Recorded under the request id that LoadRaceWithAPI returned.
+               _loadedTdLists[wcc.Id] = wcc.StatusCode == HttpStatusCode.OK;
             }
          }
       }

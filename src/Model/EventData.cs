@@ -27,6 +27,7 @@ namespace SelnoRa.Model
         private CourseMark _start;
         private CourseMark _finish;
         private bool _finishAtStart;
+        private DateTime _finishTimeOnStation = DateTime.MinValue;
         /// <summary>The course marks and gates, in the order they were added.</summary>
         private readonly List<CourseMark> _marks = new List<CourseMark>();
         /// <summary>Mark names by fleet; "" is the default course.</summary>
@@ -180,7 +181,12 @@ namespace SelnoRa.Model
         /// <summary>When set, the finish is the start's line or mark.</summary>
         public bool FinishAtStart { get { return _finishAtStart; } set { _finishAtStart = value; } }
         public bool IsSetFinishTimeOnStation { get { return FinishTimeOnStation != DateTime.MinValue; } }
-        public DateTime FinishTimeOnStation { get; set; } = DateTime.MinValue;
+        /// <summary>UTC; a local time is converted when set.</summary>
+        public DateTime FinishTimeOnStation
+        {
+            get { return _finishTimeOnStation; }
+            set { _finishTimeOnStation = value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value; }
+        }
         public UploadRaceParms UploadParms { get; set; }
         public CourseMark Start { get { return _start; } }
         public CourseMark Finish { get { return _finishAtStart ? _start : _finish; } }

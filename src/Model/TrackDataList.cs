@@ -27,7 +27,8 @@ namespace SelnoRa.Model
             set
             {
                 _eventData = value;
-                if (value != null)
+                // The first list keeps it: a list that borrows it (e.g. for an upload) takes no boats from it.
+                if (value != null && value.TrackList == null)
                     value.TrackList = this;
                 InvalidatePlacings();
             }

@@ -163,6 +163,17 @@ namespace SelnoRa.Reports.Tests
         }
 
         [Fact]
+        public async Task RePublish_LeavesTheRallyItsBoats()
+        {
+            ReportAPI api = await Connect();
+            RaceAPI rally = await api.LoadRace(2);
+
+            Assert.True(await rally.RePublish(api.GetRaceMetaData(2), false, false));
+
+            Assert.Equal(2, rally.CreateXmlReport("Rally Results").SelectNodes("//Table[1]/Rows/Row").Count);
+        }
+
+        [Fact]
         public async Task RaceNotStarted_LoadsPreStartAndUpdatesLive()
         {
             DateTime start = DateTime.UtcNow.AddDays(1);
