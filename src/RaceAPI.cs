@@ -24,7 +24,7 @@ namespace SelnoRa.Reports
         private WebCloudService _wcs = WebCloudService.Instance();
         /// <summary>
         /// Written by the completion handler and polled by the publish tasks on other threads, so
-        /// all access after the write must hold the lock on this dictionary.
+        /// all access holds the lock on this dictionary.
         /// </summary>
         private Dictionary<int, int> _publishResults = new Dictionary<int, int>(); // connection ID to the result parsed from the Publish response
         private TimeSpan _timeout;
@@ -602,13 +602,15 @@ namespace SelnoRa.Reports
                         // lParen > 0 requires at least one character before the parenthesis.
                         if (lParen > 0 && rParen > lParen)
                         {
-                            int.TryParse(s.Substring(lParen + 1, rParen - (lParen + 1)), out parseId);
+                            if (!int.TryParse(s.Substring(lParen + 1, rParen - (lParen + 1)), out parseId))
+                                parseId = -1;
                         }
                     }
                 }
 
                 // Recorded for every SetRace reply, whether or not any task is waiting on it.
-                _publishResults.Add(wcc.Id, parseId);
+                lock (_publishResults)
+                    _publishResults.Add(wcc.Id, parseId);
 
                 if (parseId == -1)
                 {

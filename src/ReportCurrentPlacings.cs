@@ -129,9 +129,9 @@ namespace SelnoRa.Reports
                int completedLegs = 0;
                Track track = td.CurrentTrack;
                int legIndex = track.Legs.NextLeg - 1;
-               // Legs 0 and 1 count as none completed, and so does a leg that ends on the last
+               // Leg 0 (the start) counts as none completed, and so does a leg that ends on the last
                // record. For example, NextLeg 4 with leg 3 ending before the last record gives 3.
-               if (legIndex > 1 && track.Legs[legIndex] != track.LastIndex)
+               if (legIndex > 0 && track.Legs[legIndex] != track.LastIndex)
                   completedLegs = legIndex;
                row.Add(completedLegs.ToString());
 

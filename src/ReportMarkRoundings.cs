@@ -23,7 +23,7 @@ namespace SelnoRa.Reports
         {
             _tdList = tdList;
 
-            if (_tdList != null && _tdList.EventData != null && _tdList.IsRaceEvent)
+            if (_tdList != null && _tdList.EventData != null && _tdList.IsRaceEvent && _tdList.Count > 0)
             {
                 Model.EventData event_d = _tdList.EventData;
 

@@ -166,11 +166,10 @@ namespace SelnoRa.Reports
 
             // Finish
             CourseMark finishMark = eventData.Finish;
-            if (finishMark != null)
+            // Like a turning mark, the finish is reported only after a turning mark or the start.
+            if (finishMark != null && prevTurnMark != null)
             {
                 double distance = rallyResults.GetDistance(finishMark);
-                // prevTurnMark is null when there is no start and no turning mark, so a finish
-                // with neither would dereference null here.
                 double bearingTrue = SelnoRa.Framework.TtMath.ComputeAngle(prevTurnMark.Lat, prevTurnMark.Lon, finishMark.Lat, finishMark.Lon);
   
                 aRow = new List<string>();

@@ -164,7 +164,7 @@ namespace SelnoRa.Reports
                 if (eventData.RallyPenalties.FractionalScoring)
                     row.Add(gateScore.ToString("F1", TtMath.NumberFormat));
                 else
-                    row.Add(gateScore.ToString("F1", TtMath.NumberFormat));
+                    row.Add(gateScore.ToString("F0", TtMath.NumberFormat));
 
                 gateScoreSum += gateScore;
 

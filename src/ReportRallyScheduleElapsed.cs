@@ -152,12 +152,13 @@ namespace SelnoRa.Reports
 			{
 				// Only tenths of a second are kept: 1234 ms is shown as .2.
 				return string.Format("{0}:{1:d2}:{2:d2}.{3:d1}",
-					ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds / 100);
+					(int)ts.TotalHours, ts.Minutes, ts.Seconds, ts.Milliseconds / 100);
 			}
 
-			// ts.Hours drops whole days, so a time of 24 hours or more wraps. Seconds is an int
-			// here, so adding 0.5 and casting does not round.
-			return string.Format("{0}:{1:d2}:{2:d2}", ts.Hours, ts.Minutes, (int)(ts.Seconds + 0.5));
+			// Rounded to the nearest second, as the clock-time schedule rounds; whole days count
+			// as hours.
+			ts += TimeSpan.FromSeconds(0.5);
+			return string.Format("{0}:{1:d2}:{2:d2}", (int)ts.TotalHours, ts.Minutes, ts.Seconds);
 
 		}
 

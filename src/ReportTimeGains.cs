@@ -116,12 +116,13 @@ namespace SelnoRa.Reports
                         // The reference is the overall first-placed boat's time on this leg, not
                         // whoever was quickest on the leg.
                         PlaceRank firstInLeg = Placings.FindPlace<PlaceRank>(firstPlaceIndex, legRanking);
-                        firstPlacedCorrectedTime = firstInLeg.Score;
                         PlaceRank legPlaceRank = Placings.FindPlace<PlaceRank>(index, legRanking);
-                        // A boat missing from this leg's ranking gets an empty cell, which keeps
-                        // the leg columns aligned.
-                        if (legPlaceRank != null)
+                        // A boat missing from this leg's ranking, or a leg that the first-placed
+                        // boat has not reached, gets an empty cell, which keeps the leg columns
+                        // aligned.
+                        if (legPlaceRank != null && firstInLeg != null)
                         {
+                            firstPlacedCorrectedTime = firstInLeg.Score;
                             correctedTime = (int)(legPlaceRank.Score - firstPlacedCorrectedTime);
                             timeDiff = FormatTime(correctedTime, legPlaceRank.Finished, true);
                             row.Add(timeDiff);

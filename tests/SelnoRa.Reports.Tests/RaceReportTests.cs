@@ -161,7 +161,7 @@ namespace SelnoRa.Reports.Tests
             Settings.DefaultLengthUnits = Settings.LengthUnits.Metric;
             TrackDataList list = TestRace.Load();
             var r = new ReportCurrentPlacings(list, true, new DesktopReportFormatter("Current Placings"));
-            Assert.Equal(new[] { "Bravo|1|3|0|0|0|00:00", "Delta|2|1|0|700|700|00:00", "Alpha|3|2|0|0|0|00:00", "Charlie|4|4|0|0|0|00:00" },
+            Assert.Equal(new[] { "Bravo|1|3|0|0|0|00:00", "Delta|2|1|1|700|700|00:00", "Alpha|3|2|0|0|0|00:00", "Charlie|4|4|0|0|0|00:00" },
                 TestRace.Rows(r).Select(row => string.Join("|", row.Split('|').Where((c, i) => i != 1 && i < 8))).ToArray());
         }
 

@@ -122,13 +122,13 @@ namespace SelnoRa.Reports.Tests
                 "2S: eta", "2S: actual", "2S: score" }, t[0]);
             const string f = "HH:mm:ss";
             // A point a second, rounded; a missed gate 300; total = gates + judged.
-            Assert.Equal(new[] { "Bravo", "47", "20", "27", At(948.437, f), At(930, f), "18.0", At(1380.728, f), At(1390, f), "9.0" },
+            Assert.Equal(new[] { "Bravo", "47", "20", "27", At(948.437, f), At(930, f), "18", At(1380.728, f), At(1390, f), "9" },
                 t[1].Where((c, i) => i != 1));
-            Assert.Equal(new[] { "Alpha", "54", "15", "39", At(540.364, f), At(560, f), "20.0", At(900.607, f), At(920, f), "19.0" },
+            Assert.Equal(new[] { "Alpha", "54", "15", "39", At(540.364, f), At(560, f), "20", At(900.607, f), At(920, f), "19" },
                 t[2].Where((c, i) => i != 1));
-            Assert.Equal(new[] { "Charlie", "331", "0", "331", At(810.546, f), At(780, f), "31.0", At(1350.91, f), "MISSED", "300.0" },
+            Assert.Equal(new[] { "Charlie", "331", "0", "331", At(810.546, f), At(780, f), "31", At(1350.91, f), "MISSED", "300" },
                 t[3].Where((c, i) => i != 1));
-            Assert.Equal(new[] { "Delta", "0.0", "600", "0", "600", At(0, f), "MISSED", "300.0", At(0, f), "MISSED", "300.0" }, t[4]);
+            Assert.Equal(new[] { "Delta", "0.0", "600", "0", "600", At(0, f), "MISSED", "300", At(0, f), "MISSED", "300" }, t[4]);
             // The speed comes from the schedule.
             Assert.Equal(Settings.DefaultSpeedUnits == Settings.SpeedUnits.Metric ? "11.1" : "6.0", t[2][1]);
 
@@ -159,8 +159,8 @@ namespace SelnoRa.Reports.Tests
 
             t = Table(Report(list, "Rally Schedule Elapsed"));
             Assert.Equal(new[] { "2S-2P", "Finish", "Total" }, t[0].Skip(9));
-            Assert.Equal(new[] { "0:06:00", "0:03:00", "0:06:00", "0:03:00", "0:18:00" }, t[1].Skip(7));
-            Assert.Equal(new[] { "0:07:12", "0:03:36", "0:07:12", "0:03:36", "0:21:36" }, t[2].Skip(7));
+            Assert.Equal(new[] { "0:06:00", "0:03:00", "0:06:00", "0:03:00", "0:18:01" }, t[1].Skip(7));
+            Assert.Equal(new[] { "0:07:12", "0:03:36", "0:07:12", "0:03:36", "0:21:37" }, t[2].Skip(7));
 
             Settings.Rally.ShowTimeMs = true;
             try

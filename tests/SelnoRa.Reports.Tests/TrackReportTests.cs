@@ -90,6 +90,9 @@ namespace SelnoRa.Reports.Tests
             Assert.Equal(new[] { "Bravo|J24 5|06:40|1|1", "Alpha|J24 5|08:20|1|1" }, TestRace.Rows(r, 0));
             // Blue is ranked at Charlie's last fix: Delta's predicted 450.5 s before Charlie's 800 + 60.
             Assert.Equal(new[] { "Delta|J24 5||0|0", "Charlie|J24 7|13:20|1|1" }, TestRace.Rows(r, 1));
+
+            var empty = new TrackDataList { EventData = new EventData(EventData.EventType.Race, TestRace.Start, TimeSpan.FromHours(1), 50.8, -1.3) };
+            Assert.Empty(Doc(new ReportMarkRoundings(empty, new DesktopReportFormatter("Mark Roundings"))).SelectNodes("//Row"));
         }
 
         [Fact]
@@ -175,6 +178,10 @@ namespace SelnoRa.Reports.Tests
                 "Alpha|J24 5|3|08:20|+01:40|+00:50|+00:25|+00:25",
                 "Charlie|J24 7|4|13:20|+07:40|+03:20|+01:40|+01:40"
             }, TestRace.Rows(r));
+
+            // Blue's first, Delta, has no leg 3 to compare Charlie's with: 860 - 450.5, 400 - 225.25, 200 - 112.6.
+            r = new ReportTimeGains(TestRace.Load(fleets: true), new DesktopReportFormatter("Leg Times Gained and Lost"));
+            Assert.Equal(new[] { "Delta|J24 5|1|(07:30)|(00:00)|00:00|(00:00)", "Charlie|J24 7|2|13:20|+06:49|+02:54|+01:27|" }, TestRace.Rows(r, 1));
         }
 
         [Fact]

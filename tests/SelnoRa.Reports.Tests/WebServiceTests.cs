@@ -140,6 +140,18 @@ namespace SelnoRa.Reports.Tests
             await Connect();
             _server.Dispose();
             Assert.Equal(-1, await race.Publish(false, true));
+
+            // An OK reply without a number in its parentheses gives no id either.
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(WebServer.BaseUri.ToString());
+                listener.Start();
+                Task<int> publish = race.Publish(false, true);
+                HttpListenerContext context = await listener.GetContextAsync();
+                using (var writer = new StreamWriter(context.Response.OutputStream))
+                    writer.Write("Race saved (none)");
+                Assert.Equal(-1, await publish);
+            }
         }
 
         [Fact]
