@@ -249,13 +249,13 @@ namespace SelnoRa.Reports
 
 			// Walks Report, then Tables, then Table; each Table holds Headings as its first child
 			// and Rows as its second.
-			foreach (XmlNode tableNode in reportElem.ChildNodes)
+			foreach (XmlNode tablesNode in reportElem.ChildNodes)
 			{
 				// Each Table ('Tacks' '1' etc...)
-				foreach (XmlNode tackNode in tableNode.ChildNodes)
+				foreach (XmlNode tableNode in tablesNode.ChildNodes)
 				{
 					// A table without both Headings and Rows is skipped entirely.
-					if (tackNode.ChildNodes.Count >= 2)
+					if (tableNode.ChildNodes.Count >= 2)
 					{
 						// On the first iteration. write the headings
 						if (firstTime)
@@ -265,7 +265,7 @@ namespace SelnoRa.Reports
 							{
 								cols.Add("Table");
 							}
-							XmlNode headRow = tackNode.FirstChild;
+							XmlNode headRow = tableNode.FirstChild;
 							foreach (XmlNode heading in headRow.ChildNodes)
 							{
 								cols.Add(heading.InnerText);
@@ -283,11 +283,11 @@ namespace SelnoRa.Reports
 						string tableName = null;
 						if (multipleTables)
 						{
-							tableName = (tackNode as XmlElement).GetAttribute("title");
+							tableName = (tableNode as XmlElement).GetAttribute("title");
 						}
 
 						// Cells
-						XmlElement rowsElem = tackNode.ChildNodes[1] as XmlElement;
+						XmlElement rowsElem = tableNode.ChildNodes[1] as XmlElement;
 						foreach (XmlNode values in rowsElem.ChildNodes)
 						{
 							List<string> rowCols = new List<string>();

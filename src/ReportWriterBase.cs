@@ -86,7 +86,7 @@ namespace SelnoRa.Reports
                 {
                     // The speed is converted to the user's units and rounded to a whole number
                     // before the unit name is appended.
-                    windSpeed = Math.Round(Framework.TtUtils.LocalizedSpeed((double)aEventData.Wind.SpeedKmh)) + " " + Framework.Settings.DefaultSpeedUnitsName;
+                    windSpeed = Math.Round(Framework.TtUtils.LocalizedSpeed(aEventData.Wind.SpeedKmh)) + " " + Framework.Settings.DefaultSpeedUnitsName;
                 }
             }
 
@@ -186,13 +186,13 @@ namespace SelnoRa.Reports
                 // child means more than one table; only then is a leading "Table" column written
                 // and each row prefixed with its table's title.
                 bool hasTables = topLevelElement.ChildNodes.Count > 1;
-                foreach (XmlNode inner in topLevelElement.ChildNodes) 
+                foreach (XmlNode tablesNode in topLevelElement.ChildNodes) 
                 {
-                    foreach (XmlNode tableOuter in inner.ChildNodes) 
+                    foreach (XmlNode tableNode in tablesNode.ChildNodes) 
                     {
                         // A table is expected to hold Headings first and Rows second; anything
                         // with fewer children is skipped.
-                        if (tableOuter.ChildNodes.Count >= 2) 
+                        if (tableNode.ChildNodes.Count >= 2) 
                         {
                             // Only the first table's headings become the CSV header line, so later
                             // tables are assumed to share its column layout, as AddSimilarTable
@@ -204,7 +204,7 @@ namespace SelnoRa.Reports
                                 {
                                     lst.Add("Table");
                                 }
-                                XmlNode headerSection = tableOuter.FirstChild;
+                                XmlNode headerSection = tableNode.FirstChild;
                                 foreach (XmlNode h in headerSection.ChildNodes) 
                                 {
                                     lst.Add(h.InnerText);
@@ -216,11 +216,11 @@ namespace SelnoRa.Reports
                             string title = null;
                             if (hasTables) 
                             {
-                                title = (tableOuter as XmlElement).GetAttribute("title");
+                                title = (tableNode as XmlElement).GetAttribute("title");
                             }
 
-                            XmlNode rowsOuter = tableOuter.ChildNodes[1];
-                            foreach (XmlNode rowInner in rowsOuter.ChildNodes) 
+                            XmlNode rowsNode = tableNode.ChildNodes[1];
+                            foreach (XmlNode rowNode in rowsNode.ChildNodes) 
                             {
                                 var rowElements = new List<string>();
                                 if (title != null) 
@@ -228,7 +228,7 @@ namespace SelnoRa.Reports
                                     rowElements.Add(title);
                                 }
 
-                                foreach (XmlNode rowCell in rowInner.ChildNodes) 
+                                foreach (XmlNode rowCell in rowNode.ChildNodes) 
                                 {
                                     rowElements.Add(rowCell.InnerText);
                                 }
