@@ -261,11 +261,11 @@ namespace SelnoRa.Reports
                 for (int i = 0; i < _tdList.Count; ++i)
                 {
                     var trackData = _tdList[i];
-                    var trackEnum = trackData.CurrentTrack;
-                    var points = new List<TrackPoint>(trackEnum.Count);
-                    for (int j = trackEnum.FirstIndex; j <= trackEnum.LastIndex; ++j)
+                    var track = trackData.CurrentTrack;
+                    var points = new List<TrackPoint>(track.Count);
+                    for (int j = track.FirstIndex; j <= track.LastIndex; ++j)
                     {
-                        var rec = trackEnum[j];
+                        var rec = track[j];
                         points.Add(new TrackPoint(j, rec.utc, rec.lat, rec.lon));
                     }
                     // A repeated trackee name is keyed as "name: index" so that no track is
@@ -326,7 +326,6 @@ namespace SelnoRa.Reports
         /// </summary>
         private CourseMark FindMarkWithName(string markName)
         {
-            var name = markName;
             CourseMark mark;
             // special case for gate names in configuring training events. FR number 1190
             if (_tdList.EventType == EventData.EventType.Training)
@@ -345,7 +344,7 @@ namespace SelnoRa.Reports
                         return (_tdList.EventData.Finish as GateMark).GateB;
                 }
             }
-            mark = _tdList.EventData.GetMark(name);
+            mark = _tdList.EventData.GetMark(markName);
 
             if (mark == null)
             {
