@@ -119,7 +119,7 @@ namespace SelnoRa.Reports
             row.Add("");
 
             // Times are shown in local time, with milliseconds when extra precision is requested.
-            string TimeFormat = _extraPrecision ? "HH:mm:ss.fff" : "HH:mm:ss";
+            string timeFormat = _extraPrecision ? "HH:mm:ss.fff" : "HH:mm:ss";
 
             if (eventData.RallyPenalties.ApplyXTDPenalty)
                 row.Add("");
@@ -140,26 +140,26 @@ namespace SelnoRa.Reports
                 row.Add("");
             }
 
-            foreach (RallyGateResult meanMark in result.GateResults)
+            foreach (RallyGateResult gateResult in result.GateResults)
             {
-                DateTime eta = meanMark.ExpectedUtc;
+                DateTime eta = gateResult.ExpectedUtc;
 
                 DateTime et = eta.ToLocalTime();
 
-                row.Add(et.ToString(TimeFormat));
+                row.Add(et.ToString(timeFormat));
 
-                if (meanMark.IsGateMiss)
+                if (gateResult.IsGateMiss)
                 {
                     row.Add("MISSED");
                 }
                 else
                 {
                     // The actual time is the local eta shifted by the gate error.
-                    DateTime at = DateUtils.AddTimeSpan(et, meanMark.GateError);
-                    row.Add(at.ToString(TimeFormat));
+                    DateTime at = DateUtils.AddTimeSpan(et, gateResult.GateError);
+                    row.Add(at.ToString(timeFormat));
                 }
 
-                double gateScore = meanMark.Score;
+                double gateScore = gateResult.Score;
 
                 if (eventData.RallyPenalties.FractionalScoring)
                     row.Add(gateScore.ToString("F1", TtMath.NumberFormat));
@@ -168,7 +168,7 @@ namespace SelnoRa.Reports
 
                 gateScoreSum += gateScore;
 
-                xtdScoreSum += meanMark.XTDScore; 
+                xtdScoreSum += gateResult.XTDScore; 
 
             }
 

@@ -55,17 +55,17 @@ namespace SelnoRa.Reports
                 align.Add("left");
             }
 
-            foreach (string mark in _eventData.DefaultCourse)
+            foreach (string markName in _eventData.DefaultCourse)
             {
-                CourseMark course = _eventData.GetMark(mark);
+                CourseMark courseMark = _eventData.GetMark(markName);
                 // TPBearing marks are skipped here and in WriteScheduleRow alike, so the headings
                 // and cells line up.
-                if (course.Type == CourseMark.MarkType.TPBearing)
+                if (courseMark.Type == CourseMark.MarkType.TPBearing)
                 {
                     continue;
                 }
-                string heading = course.Name;
-                if (course.RallyRules.Length > 0)
+                string heading = courseMark.Name;
+                if (courseMark.RallyRules.Length > 0)
                 {
                     heading += "*";
                 }
@@ -111,15 +111,15 @@ namespace SelnoRa.Reports
                 row.Add(boatData.CustomVal2);
             }
 
-            foreach (string mark in _eventData.DefaultCourse)
+            foreach (string markName in _eventData.DefaultCourse)
             {
-                CourseMark course = _eventData.GetMark(mark);
-                if (course.Type == CourseMark.MarkType.TPBearing)
+                CourseMark courseMark = _eventData.GetMark(markName);
+                if (courseMark.Type == CourseMark.MarkType.TPBearing)
                 {
                     continue;
                 }
                 // A boat with zero speed gets empty cells in place of predicted times.
-                row.Add(GetExpectedTimeValue(course, ref boatData));
+                row.Add(GetExpectedTimeValue(courseMark, ref boatData));
             }
 
             row.Add(GetExpectedTimeValue(_eventData.Finish, ref boatData));

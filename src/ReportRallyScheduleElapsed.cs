@@ -56,17 +56,17 @@ namespace SelnoRa.Reports
 				align.Add("left");
 			}
 
-			foreach (string mark in _eventData.DefaultCourse)
+			foreach (string markName in _eventData.DefaultCourse)
 			{
-				CourseMark course = _eventData.GetMark(mark);
+				CourseMark courseMark = _eventData.GetMark(markName);
 				// TPBearing marks get no column, and WriteScheduleRow skips them in the same way
 				// so the columns stay aligned.
-				if (course.Type == CourseMark.MarkType.TPBearing)
+				if (courseMark.Type == CourseMark.MarkType.TPBearing)
 				{
 					continue;
 				}
-				string heading = course.Name;
-				if (course.RallyRules.Length > 0)
+				string heading = courseMark.Name;
+				if (courseMark.RallyRules.Length > 0)
 				{
 					heading += "*";
 				}
@@ -117,14 +117,14 @@ namespace SelnoRa.Reports
 			}
 
 			TimeSpan prevTs = TimeSpan.FromSeconds(0);
-			foreach (string mark in _eventData.DefaultCourse)
+			foreach (string markName in _eventData.DefaultCourse)
 			{
-				CourseMark course = _eventData.GetMark(mark);
-				if (course.Type == CourseMark.MarkType.TPBearing)
+				CourseMark courseMark = _eventData.GetMark(markName);
+				if (courseMark.Type == CourseMark.MarkType.TPBearing)
 				{
 					continue;
 				}
-				TimeSpan ts = GetExpectedLegTime(course, ref boatData);
+				TimeSpan ts = GetExpectedLegTime(courseMark, ref boatData);
 				// The expected times are cumulative from the start, so each leg is the difference
 				// from the previous mark; 1:20:00 at mark 2 after 0:50:00 at mark 1 gives 0:30:00.
 				TimeSpan legTs = ts - prevTs;
