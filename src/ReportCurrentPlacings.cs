@@ -26,17 +26,17 @@ namespace SelnoRa.Reports
          {
             // Ties keep the lower index because only a strictly later time replaces the candidate.
             DateTime t = tdList[0].CurrentTrack.LastRecord.utc;
-            int currenTrackIndex = 0;
+            int currentTrackIndex = 0;
             for (int i = 1; i < tdList.Count; i++)
             {
                DateTime candidate = tdList[i].CurrentTrack.LastRecord.utc;
                if (candidate > t)
                {
                   t = candidate;
-                  currenTrackIndex = i;
+                  currentTrackIndex = i;
                }
             }
-            tdList.CurrentIndex = currenTrackIndex;
+            tdList.CurrentIndex = currentTrackIndex;
             // Moving the chosen track to its last record makes CurrentRecord below the latest time
             // in the whole list.
             tdList.CurrentTrack.Navigate(tdList.CurrentTrack.LastIndex);

@@ -58,17 +58,17 @@ namespace SelnoRa.Reports
          {
             for (int i = 0; i < fleets.Length; i++)
             {
-               string[] Course = eventData.GetCourse(fleets[i]);
+               string[] course = eventData.GetCourse(fleets[i]);
                // The headings are copied for each fleet, so leg columns from one fleet do not
                // build up in the next table.
                var headings2 = new List<string>(headings);
-               for (int j = 0; j <= Course.Length; j++)
+               for (int j = 0; j <= course.Length; j++)
                   headings2.Add("Leg " + (j + 1));
                // The first fleet uses the table opened by Initialize, and each later fleet opens a
                // new one.
                if (i > 0) AddNewTable("Fleet " + fleets[i], "");
                DefineHeadings(headings2, justification);
-               ReportPlaces(fleets[i], Course);
+               ReportPlaces(fleets[i], course);
             }
          }
       }

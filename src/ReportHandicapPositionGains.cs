@@ -54,19 +54,19 @@ namespace SelnoRa.Reports
          {
             for (int i = 0; i < fleets.Length; i++)
             {
-               string[] Course = eventData.GetCourse(fleets[i]);
+               string[] course = eventData.GetCourse(fleets[i]);
                var headings2 = new List<string>(headings);
                // Each fleet gets its own copies of the headings and justification, so the added
                // leg columns match that fleet only.
                var justification2 = new List<string>(justification);    // V9.1 was justification.  Fixed typo.
-               for (int j = 0; j <= Course.Length; j++)
+               for (int j = 0; j <= course.Length; j++)
                {
                   headings2.Add("Leg " + (j + 1));
                   justification2.Add("right");
                }
                if (i > 0) AddNewTable("Fleet " + fleets[i], "");
                DefineHeadings(headings2, justification2);
-               ReportGains(fleets[i], Course);
+               ReportGains(fleets[i], course);
             }
          }
       }

@@ -113,7 +113,7 @@ namespace SelnoRa.Reports
                 row.Add(scratchPlaceRank.Place.ToString());
 
                 // Scratch time
-                row.Add(Reports.ReportWriter.FormatTime((int)scratchPlaceRank.FinishTime.TotalSeconds, scratchPlaceRank.Finished, false));
+                row.Add(ReportWriter.FormatTime((int)scratchPlaceRank.FinishTime.TotalSeconds, scratchPlaceRank.Finished, false));
 
                 PlaceRank correctedPlaceRank = correctedResults[p];
 
@@ -121,13 +121,13 @@ namespace SelnoRa.Reports
                 row.Add(correctedPlaceRank.Place.ToString());
 
                 // Corrected time
-                row.Add(Reports.ReportWriter.FormatTime((int)correctedPlaceRank.Score, correctedPlaceRank.Finished, false));
+                row.Add(ReportWriter.FormatTime((int)correctedPlaceRank.Score, correctedPlaceRank.Finished, false));
 
                 // The winner's own difference is always shown as zero.
                 if (p == 0)
                     row.Add(ReportWriter.FormatTime(0, true, false));
                 else
-                    row.Add(Reports.ReportWriter.FormatTime((int)(correctedPlaceRank.Score - winningCorrectedTime), true, true));
+                    row.Add(ReportWriter.FormatTime((int)(correctedPlaceRank.Score - winningCorrectedTime), true, true));
 
                 for (int legNumber = 1; legNumber <= track.Legs.Count && legNumber <= (1 + course.Length); legNumber++)
                 {
@@ -139,16 +139,16 @@ namespace SelnoRa.Reports
                         DateTime firstPlaceLegStartTime = legNumber == 1 ? firstPlaceStartTime : firstPlaceTrack[firstPlaceTrack.Legs[legNumber - 1]].utc;
                         DateTime firstPlaceLegEndTime = firstPlaceTrack[firstPlaceTrack.Legs[legNumber]].utc;
 
-                        TimeSpan sogTime = firstPlaceLegEndTime.Subtract(firstPlaceLegStartTime);
+                        TimeSpan firstPlaceLegTime = firstPlaceLegEndTime.Subtract(firstPlaceLegStartTime);
 
                         // The leg distance is the drop in distance-to-finish measured along the
                         // winner's track, and the same distance is used to correct every boat's
                         // time.
-                        double legStartDistanceToMark = _tdList.EventData.DistanceToFinishFromEndOfLeg(legNumber - 1, firstPlaceTrack);
-                        double legEndDistanceToMark = _tdList.EventData.DistanceToFinishFromEndOfLeg(legNumber, firstPlaceTrack);
-                        double distanceMade = legStartDistanceToMark - legEndDistanceToMark;
+                        double legStartDistanceToFinish = _tdList.EventData.DistanceToFinishFromEndOfLeg(legNumber - 1, firstPlaceTrack);
+                        double legEndDistanceToFinish = _tdList.EventData.DistanceToFinishFromEndOfLeg(legNumber, firstPlaceTrack);
+                        double distanceMade = legStartDistanceToFinish - legEndDistanceToFinish;
 
-                        TimeSpan firstPlaceCorrectedTime = firstPlaceFinisher.Trackee.CorrectedTime(_tdList.EventData, sogTime, distanceMade);
+                        TimeSpan firstPlaceCorrectedTime = firstPlaceFinisher.Trackee.CorrectedTime(_tdList.EventData, firstPlaceLegTime, distanceMade);
 
                         // The boat must at least have started this leg. Otherwise no cell is
                         // added.
@@ -161,19 +161,19 @@ namespace SelnoRa.Reports
                                 DateTime legEndTime = track[track.Legs[legNumber]].utc;
                                 TimeSpan correctedLegTime = trackData.Trackee.CorrectedTime(_tdList.EventData, legEndTime.Subtract(legStartTime), distanceMade);
 
-                                row.Add(Reports.ReportWriter.FormatTime((int)(correctedLegTime - firstPlaceCorrectedTime).TotalSeconds, true, true));
+                                row.Add(ReportWriter.FormatTime((int)(correctedLegTime - firstPlaceCorrectedTime).TotalSeconds, true, true));
                             }
                             else
                             {
                                 // Time already sailed before this leg began is subtracted from the
                                 // predicted leg end, which leaves an estimate of the time on this
                                 // leg alone.
-                                TimeSpan driftingTime = legStartTime.Subtract(startTimeThisTrack);
-                                TimeSpan estimatedFinishTimeMade = trackData.PredictedLegEndTime(_tdList.EventData, legNumber) - driftingTime;
+                                TimeSpan timeBeforeLeg = legStartTime.Subtract(startTimeThisTrack);
+                                TimeSpan estimatedFinishTimeMade = trackData.PredictedLegEndTime(_tdList.EventData, legNumber) - timeBeforeLeg;
                                 TimeSpan estimatedCorrectedTime = trackData.Trackee.CorrectedTime(_tdList.EventData, estimatedFinishTimeMade, distanceMade);
 
                                 // Passing false marks this value as estimated rather than actual.
-                                row.Add(Reports.ReportWriter.FormatTime((int)(estimatedCorrectedTime - firstPlaceCorrectedTime).TotalSeconds, false, true));
+                                row.Add(ReportWriter.FormatTime((int)(estimatedCorrectedTime - firstPlaceCorrectedTime).TotalSeconds, false, true));
                             }
                         }
                     }

@@ -163,27 +163,27 @@ namespace SelnoRa.Reports
 
                 string[] course = eventData.GetCourse(fleet);
 
-                DateTime legBeginUTC = startUTC;
+                DateTime lapBeginUTC = startUTC;
 
                 for (int i = 1; i <= maxLaps; i++)
                 {
                     // A lap ends every course.Length legs, so lap i ends at leg course.Length*i.
                     // For example, with a 3-mark course, lap 2 ends at leg index 6.
-                    int index2 = course.Length * i;
+                    int lapEndLeg = course.Length * i;
 
-                    if (index2 >= track.Legs.NextLeg)
+                    if (lapEndLeg >= track.Legs.NextLeg)
                     {
                         row.Add("-");
                     }
                     else
                     {
-                        int index1 = track.Legs[index2];
+                        int lapEndIndex = track.Legs[lapEndLeg];
 
-                        int deltaSec = (int)track[index1].utc.Subtract(legBeginUTC).TotalSeconds;
+                        int deltaSec = (int)track[lapEndIndex].utc.Subtract(lapBeginUTC).TotalSeconds;
                         row.Add(FormatTime(deltaSec, true, false));
                         // Each lap is timed from the end of the previous lap, starting from the
                         // boat's own start.
-                        legBeginUTC = track[index1].utc;
+                        lapBeginUTC = track[lapEndIndex].utc;
                     }
                 }
                 AddRow(row);

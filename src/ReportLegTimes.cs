@@ -127,8 +127,8 @@ namespace SelnoRa.Reports
 
                             // Time sailed before this leg is removed from the predicted end, so
                             // the value covers this leg only.
-                            TimeSpan driftingTime = beginTime.Subtract(startUTC);
-                            int estimatedSeconds = (int)(trackData.PredictedLegEndTime(_tdList.EventData, i) - driftingTime).TotalSeconds;
+                            TimeSpan timeBeforeLeg = beginTime.Subtract(startUTC);
+                            int estimatedSeconds = (int)(trackData.PredictedLegEndTime(_tdList.EventData, i) - timeBeforeLeg).TotalSeconds;
                             row.Add(FormatTime(estimatedSeconds, false, false));
                         }
                     }

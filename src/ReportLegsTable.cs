@@ -40,11 +40,11 @@ namespace SelnoRa.Reports
          // The aspect string goes in the summary
          Initialize(eventData, "Legs Summary for: " + eventData.NameContext, "Leg 1", lt.AspectString());
 
-         string dname = "Distance (" + Settings.DefaultLengthUnitsName + ")";
+         string distanceHeading = "Distance (" + Settings.DefaultLengthUnitsName + ")";
          string speedUnits = Settings.DefaultSpeedUnitsName;
          string minSpeed = "Min " + speedUnits;
          string maxSpeed = "Max " + speedUnits;
-         List<string> headings = new List<string>(new string[] { "Trackee", dname, "Time", "Adj Time", "Port Deviation", "Stbd Deviation", "VMG", speedUnits, minSpeed, maxSpeed });  // V11 changed from Elapsed to Time
+         List<string> headings = new List<string>(new string[] { "Trackee", distanceHeading, "Time", "Adj Time", "Port Deviation", "Stbd Deviation", "VMG", speedUnits, minSpeed, maxSpeed });  // V11 changed from Elapsed to Time
          List<string> justification = new List<string>(new string[] { "left", "right", "right", "right", "right", "right", "right", "right", "right", "right" });
          foreach (StatDictionary.StatDef def in _tdList.CustomStats)
          {
@@ -76,24 +76,24 @@ namespace SelnoRa.Reports
          double maxSeconds = 0;
          for (int i = 0; i < _tdList.Count; i++)
          {
-            var track = _tdList[i];
+            var trackData = _tdList[i];
             double seconds = 0;
             List<string> row = new List<string>();
             // Non-competitors and tracks without this leg add an empty row, which keeps row index
             // equal to track index for the sort below.
-            if (track != null && track.CurrentTrack != null && track.Trackee.IsCompetitor)
+            if (trackData != null && trackData.CurrentTrack != null && trackData.Trackee.IsCompetitor)
             {
-               Track t = track.CurrentTrack;
+               Track track = trackData.CurrentTrack;
                seconds = 0;
-               if (leg < t.Legs.NextLeg)
+               if (leg < track.Legs.NextLeg)
                {
-                  LogTotals lt = t.GetLegTotals(leg);
-                  row.Add(track.Trackee.Moniker);
+                  LogTotals lt = track.GetLegTotals(leg);
+                  row.Add(trackData.Trackee.Moniker);
                   if (lt != null)
                   {
                      row.Add(TtUtils.LocalizedDistance(lt.Distance).ToString("F0"));
                      row.Add(FormatTime((int)lt.Time.TotalSeconds, true, false));
-                     TimeSpan ts = track.Trackee.CorrectedTime(_tdList.EventData, lt.Time, lt.DirectDistance);
+                     TimeSpan ts = trackData.Trackee.CorrectedTime(_tdList.EventData, lt.Time, lt.DirectDistance);
                      row.Add(FormatTime((int)ts.TotalSeconds, true, false));
                      row.Add(lt.PortDeviation.ToString("F0"));
                      row.Add(lt.StbdDeviation.ToString("F0"));
@@ -111,7 +111,7 @@ namespace SelnoRa.Reports
             rows.Add(row);
 
             // Add place ranking in order to sort the rows to be added.
-            Result res = _tdList.EventData.GetResult(track);
+            Result res = _tdList.EventData.GetResult(trackData);
             // The PlaceRank index is the track index, and it is later used to look up the row.
             PlaceRank pr = new PlaceRank(i, seconds, TimeSpan.FromSeconds(seconds), false, res, 1);
             placeRankings.Add(pr);

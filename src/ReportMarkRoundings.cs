@@ -25,25 +25,25 @@ namespace SelnoRa.Reports
 
             if (_tdList != null && _tdList.EventData != null && _tdList.IsRaceEvent && _tdList.Count > 0)
             {
-                Model.EventData event_d = _tdList.EventData;
+                Model.EventData eventData = _tdList.EventData;
 
                 // find track with the latest last sample
-                DateTime first = _tdList[0].CurrentTrack.LastRecord.utc;
+                DateTime latest = _tdList[0].CurrentTrack.LastRecord.utc;
                 // Starts from the first track and replaces it only on a strictly later sample, so
                 // on a tie the earlier index wins.
-                int first_idx = 0;
+                int latestIndex = 0;
                 for (int i = 1; i < _tdList.Count; i++)
                 {
-                    DateTime item = _tdList[i].CurrentTrack.LastRecord.utc;
-                    if (item > first)
+                    DateTime lastUtc = _tdList[i].CurrentTrack.LastRecord.utc;
+                    if (lastUtc > latest)
                     {
-                        first_idx = i;
-                        first = item;
+                        latestIndex = i;
+                        latest = lastUtc;
                     }
                 }
                 // The track that sampled last becomes current so navigation covers the full race
                 // time span.
-                _tdList.CurrentIndex = first_idx;
+                _tdList.CurrentIndex = latestIndex;
 
                 // Go whole race
                 _tdList.CurrentTrack.Navigate(_tdList.CurrentTrack.LastIndex);
@@ -51,10 +51,10 @@ namespace SelnoRa.Reports
                 string[] fleets = tdList.EventData.GetFleetsIfInUse();
                 // With no fleets in use the fleet name is empty, giving an empty table title and
                 // placings for the whole event.
-                string good_fleet = fleets.Length == 0 ? "" : fleets[0];
-                string tableDesc = good_fleet.Length == 0 ? "" : "Fleet " + good_fleet;
+                string firstFleet = fleets.Length == 0 ? "" : fleets[0];
+                string tableDesc = firstFleet.Length == 0 ? "" : "Fleet " + firstFleet;
 
-                Initialize(event_d, "Mark Roundings for: " + event_d.NameContext,
+                Initialize(eventData, "Mark Roundings for: " + eventData.NameContext,
                     tableDesc,
                     "Number of times each boat rounds each mark of the course");
 
@@ -67,28 +67,28 @@ namespace SelnoRa.Reports
 
                 if (fleets.Length == 0)
                 {
-                    foreach (string markname in event_d.DefaultCourse)
-                        headings.Add(markname);
+                    foreach (string markName in eventData.DefaultCourse)
+                        headings.Add(markName);
                     DefineHeadings(headings, aligns);
-                    ReportRoundings(good_fleet, event_d.DefaultCourse);
+                    ReportRoundings(firstFleet, eventData.DefaultCourse);
 
                 }
                 else
                 {
                     for (int i = 0; i < fleets.Length; i++)
                     {
-                        string[] course = event_d.GetCourse(fleets[i]);
+                        string[] course = eventData.GetCourse(fleets[i]);
 
                         // Copied so each fleet's mark columns start from the three fixed headings
                         // without piling onto earlier fleets.
-                        List<string> hd2 = new List<string>(headings);
-                        foreach (string ring_name in course)
-                            hd2.Add(ring_name);
+                        List<string> fleetHeadings = new List<string>(headings);
+                        foreach (string markName in course)
+                            fleetHeadings.Add(markName);
                         // The first fleet reuses the table created by Initialize; each later fleet
                         // needs a new table first.
                         if (i > 0)
                             AddNewTable("Fleet " + fleets[i], "");
-                        DefineHeadings(hd2, aligns);
+                        DefineHeadings(fleetHeadings, aligns);
                         ReportRoundings(fleets[i], course);
                     }
                 }
@@ -101,31 +101,31 @@ namespace SelnoRa.Reports
         /// </summary>
         private void ReportRoundings(string fleet, string[] course)
         {
-            Model.EventData event_d = _tdList.EventData;
+            Model.EventData eventData = _tdList.EventData;
 
             // Leg numbers run one past the mark count, so NextLeg beyond this means every course
             // mark has been passed and the boat finished.
-            int nmarks = course.Length + 1;
+            int finishLeg = course.Length + 1;
             Model.Placings placings = _tdList.GetPlacings(fleet);
             foreach (Model.PlaceRank rank in placings.Rankings)
             {
                 int index = rank.Index;
-                Model.TrackData trackd = _tdList[index];
+                Model.TrackData trackData = _tdList[index];
                 // Rankings can index tracks outside this fleet or null entries, so those are
                 // skipped and never produce a row.
-                if (trackd != null && trackd.InFleet(_tdList.EventData, fleet))
+                if (trackData != null && trackData.InFleet(_tdList.EventData, fleet))
                 {
 
                     List<string> row = new List<string>();
 
-                    row.Add(trackd.Trackee.Name);
-                    row.Add(trackd.Trackee.Details);
-                    Model.Track track = trackd.CurrentTrack;
+                    row.Add(trackData.Trackee.Name);
+                    row.Add(trackData.Trackee.Details);
+                    Model.Track track = trackData.CurrentTrack;
                     // A finish time is shown only when all legs are done and the stored time is
                     // positive; otherwise the cell stays empty.
-                    if (track.Legs.NextLeg > nmarks)
+                    if (track.Legs.NextLeg > finishLeg)
                     {
-                        int seconds = (int)trackd.FinishTime.TotalSeconds;
+                        int seconds = (int)trackData.FinishTime.TotalSeconds;
                         if (seconds > 0)
                             row.Add(FormatTime(seconds, true, false));
                         else
@@ -135,7 +135,7 @@ namespace SelnoRa.Reports
                         row.Add("");
 
                     // go through each mark
-                    foreach (string ring_name in course)
+                    foreach (string markName in course)
                     {
                         int count = 0;
                         // The last leg entry is skipped, and counting stops at the leg that begins
@@ -145,8 +145,8 @@ namespace SelnoRa.Reports
                             if (track.Legs[i + 1] == track.LastIndex)
                                 break;
 
-                            Model.CourseMark mark = event_d.GetMarkByLeg(fleet, track, i);
-                            if (mark != null && mark.Name == ring_name)
+                            Model.CourseMark mark = eventData.GetMarkByLeg(fleet, track, i);
+                            if (mark != null && mark.Name == markName)
                                 count++;
                         }
                         row.Add(count.ToString());

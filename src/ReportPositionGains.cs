@@ -103,11 +103,11 @@ namespace SelnoRa.Reports
                 row.Add(trackData.Trackee.Name);
                 row.Add(trackData.Trackee.Details);
                 row.Add(place.ToString());
-                PlaceRank placeRankAt230 = Placings.FindPlace<PlaceRank>(index, placesAt30Sec);
-                row.Add(placeRankAt230.Place.ToString());
+                PlaceRank placeRankAt30Sec = Placings.FindPlace<PlaceRank>(index, placesAt30Sec);
+                row.Add(placeRankAt30Sec.Place.ToString());
 
                 Track track = trackData.CurrentTrack;
-                PlaceRank lastLocalRank = placeRankAt230;
+                PlaceRank lastLocalRank = placeRankAt30Sec;
 
                 for (int i = 1; i <= track.Legs.Count && i <= 1 + course.Length; i++)
                 {

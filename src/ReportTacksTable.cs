@@ -175,7 +175,7 @@ namespace SelnoRa.Reports
 				{
 					// The tack number gets a Port or Stbd suffix except on a reach, where the tack
 					// is not marked.
-					rowItems[1] = tackColValue += " Port";
+					rowItems[1] = tackColValue + " Port";
 				}
 				rowItems.Add(tackTotals.PortDeviation.ToString("F0"));
 			}

@@ -102,9 +102,9 @@ namespace SelnoRa.Reports
 
                 // The Time Diff column compares whole-race scores with the first-placed boat. The
                 // reference value is then reused for each leg below.
-                double firstPlacedCorrectedTime = order[0].Score;
-                int correctedTime = (int)(r.Score - firstPlacedCorrectedTime);
-                string timeDiff = FormatTime(correctedTime, r.Finished, true);
+                double firstPlacedScore = order[0].Score;
+                int diffSeconds = (int)(r.Score - firstPlacedScore);
+                string timeDiff = FormatTime(diffSeconds, r.Finished, true);
                 row.Add(timeDiff);
 
                 Track track = trackData.CurrentTrack;
@@ -122,9 +122,9 @@ namespace SelnoRa.Reports
                         // aligned.
                         if (legPlaceRank != null && firstInLeg != null)
                         {
-                            firstPlacedCorrectedTime = firstInLeg.Score;
-                            correctedTime = (int)(legPlaceRank.Score - firstPlacedCorrectedTime);
-                            timeDiff = FormatTime(correctedTime, legPlaceRank.Finished, true);
+                            firstPlacedScore = firstInLeg.Score;
+                            diffSeconds = (int)(legPlaceRank.Score - firstPlacedScore);
+                            timeDiff = FormatTime(diffSeconds, legPlaceRank.Finished, true);
                             row.Add(timeDiff);
                         }
                         else

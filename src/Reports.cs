@@ -141,13 +141,13 @@ namespace SelnoRa.Reports
                 PlaceRank overallPr = overallHcapRank[orIx];
                 int tdIx = overallPr.Index;
                 TrackData td = tdList[tdIx];
-                Track info = td.CurrentTrack;
-                if (legIx >= info.Legs.Count) 
+                Track track = td.CurrentTrack;
+                if (legIx >= track.Legs.Count) 
                     continue; // this boat did not rach the given leg
                 // Past the finish leg the overall finish time is used; otherwise the finish time
                 // is predicted from where the boat stood at the end of this leg.
                 bool isPredicted = legIx > lastRoundingLeg;
-                TimeSpan finishTime = isPredicted ? overallPr.SourceRank.FinishTime : td.PredictedFinishTime(info.Legs[legIx], tdList.EventData);
+                TimeSpan finishTime = isPredicted ? overallPr.SourceRank.FinishTime : td.PredictedFinishTime(track.Legs[legIx], tdList.EventData);
 
                 // Compute corrected score for this leg. 
                 // For some handicap types, we have to use the estimated distance remaining, eg GPH, YTF, PHAL
@@ -157,7 +157,7 @@ namespace SelnoRa.Reports
                 // finish; other modes pass 0.0 as the distance.
                 if ( Trackee.HandicapUsesDistance(tdList.HandicapMode))
                 {
-                    double estimatedDistance = tdList.EventData.DistanceToFinishFromEndOfLeg(0, info);
+                    double estimatedDistance = tdList.EventData.DistanceToFinishFromEndOfLeg(0, track);
                     TimeSpan legHcapTime = td.Trackee.CorrectedTime(tdList.EventData, finishTime, estimatedDistance);
                     hcapScore = legHcapTime.TotalSeconds;
                 }
@@ -700,7 +700,7 @@ namespace SelnoRa.Reports
                    bearingname = TtMath.BearingName(eventData.Wind.EstimatedBearing);
 
                if (eventData.Wind.SpeedKmh != -1.0)
-                   windspd = Math.Round(TtUtils.LocalizedSpeed((double)eventData.Wind.SpeedKmh)) + " " + Settings.DefaultSpeedUnitsName;
+                   windspd = Math.Round(TtUtils.LocalizedSpeed(eventData.Wind.SpeedKmh)) + " " + Settings.DefaultSpeedUnitsName;
 
            }
            _tables = new List<ReportTable>();
@@ -759,12 +759,12 @@ namespace SelnoRa.Reports
            // heading without an alignment gets "right".
            if (_headingText != null)
            {
-               for (int line = 0; line < _headingText.Count; ++line)
+               for (int col = 0; col < _headingText.Count; ++col)
                {
                    var hdgObj = new JsonMap();
-                   hdgObj.Members.Add("hdg", new JsonString(_headingText[line]));
+                   hdgObj.Members.Add("hdg", new JsonString(_headingText[col]));
                    string align = "right";
-                   if (line < _alignAttr.Count) align = _alignAttr[line];
+                   if (col < _alignAttr.Count) align = _alignAttr[col];
                    hdgObj.Members.Add("align", new JsonString(align));
                    headers.Members.Add(hdgObj);
                }
@@ -776,14 +776,14 @@ namespace SelnoRa.Reports
            {
                var row = new JsonArray();
 
-               for (int lineIx = 0; lineIx < tableRow.Count; ++lineIx)
+               for (int colIx = 0; colIx < tableRow.Count; ++colIx)
                {
-                   string lineValue = tableRow[lineIx];
+                   string cellValue = tableRow[colIx];
                    var val = new JsonMap();
 
-                   val.Members.Add("val", new JsonString(lineValue));
+                   val.Members.Add("val", new JsonString(cellValue));
                     string align = "right";
-                    if (lineIx < _alignAttr.Count) align = _alignAttr[lineIx];
+                    if (colIx < _alignAttr.Count) align = _alignAttr[colIx];
                     val.Members.Add("align", new JsonString(align));
                    row.Members.Add(val);
                }
@@ -836,7 +836,7 @@ namespace SelnoRa.Reports
                    if (_tables.Count > 1) csv += table.Title + ", ";
                    first = true;
 
-                   foreach (string line in tableRow)
+                   foreach (string cell in tableRow)
                    {
                        if (first)
                        {
@@ -844,7 +844,7 @@ namespace SelnoRa.Reports
                        }
                        else
                            csv += ", ";
-                       csv += line;
+                       csv += cell;
                    }
                    csv += "\n";
                }
@@ -862,10 +862,10 @@ namespace SelnoRa.Reports
            _alignAttr = new List<string>();
            if (_headingText != null)
            {
-               for (int line = 0; line < _headingText.Count; ++line)
+               for (int col = 0; col < _headingText.Count; ++col)
                {
-                   if (line < alignAttr.Count)
-                       _alignAttr.Add(alignAttr[line]);
+                   if (col < alignAttr.Count)
+                       _alignAttr.Add(alignAttr[col]);
                    else
                        _alignAttr.Add("right");
                }
